@@ -1,0 +1,9 @@
+using xEngine.Framework;
+
+namespace MySqlClient
+{
+	public class MySqlClientParams
+    {
+        public static xParamDictionary xmlParamMap;
+    }
+}
