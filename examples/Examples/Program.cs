@@ -1,0 +1,16 @@
+// Runs one part's example on the running services: Examples <part number>, e.g. Examples 001.
+using System;
+using System.Threading.Tasks;
+
+static class Program
+{
+    static async Task<int> Main(string[] args)
+    {
+        switch (args.Length > 0 ? args[0] : "")
+        {
+            default:
+                Console.WriteLine("usage: Examples 001|003|009");
+                return 2;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+// Runs one part's example on the running services: Examples48.exe <part number>, e.g. 002.
+using System;
+
+static class Program
+{
+    [STAThread]
+    static int Main(string[] args)
+    {
+        switch (args.Length > 0 ? args[0] : "")
+        {
+            default:
+                Console.WriteLine("usage: Examples48.exe 002");
+                return 2;
+        }
+    }
+}
