@@ -32,6 +32,9 @@ start() {
             GRANT ALL PRIVILEGES ON *.* TO 'backend'@'%' WITH GRANT OPTION; FLUSH PRIVILEGES;"
     fi
     # stand-ins
+    start_bg queryserver mono "$ROOT/stubs/QueryServer/bin/Debug/net48/QueryServer.exe" "$ROOT/006_MySqlClient/xQueryClient.xml"
+    for i in $(seq 30); do (exec 3<>/dev/tcp/127.0.0.1/10010) 2>/dev/null && break; sleep 1; done
+    (exec 3<>/dev/tcp/127.0.0.1/10010) 2>/dev/null || { cat "$RUN/queryserver.log"; exit 1; }
 }
 
 stop() {
