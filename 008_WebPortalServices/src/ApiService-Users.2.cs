@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using WebPortal.Types;
 using Dapper;
 using Microsoft.Extensions.Logging;
-using WebPortal.Types.Dapper;
 
 namespace WebPortal.Services
 {

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using WebPortal.Types;
 using Dapper;
 using Dapper.Contrib.Extensions;
-using WebPortal.Types.Dapper;
 
 namespace WebPortal.Services
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using WebPortal.Service.Extensions;
 using WebPortal.Types;
-using WebPortal.Types.Crypto;
 using xLab.Types;
 using Dapper;
 

@@ -7,13 +7,7 @@ using System.Linq;
 using System.Security.Claims;
 using System.Text;
 using System.Threading.Tasks;
-using WebPortal.Services.Extensions;
 using WebPortal.Types;
-using WebPortal.Types.Security;
-using zalnoRel.Enums.Extensions;
-using zalnoRel.PublicTypes;
-using zalnoRel.PublicTypes.Enums;
-using zalnoRel.PublicTypes.Results;
 
 namespace WebPortal.Services
 {

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Dapper;
 using Microsoft.Extensions.Logging;
 using WebPortal.Types;
-using WebPortal.Types.Extensions;
 using WebPortal.Service.Extensions;
 using Newtonsoft.Json;
 using System.Net.Http;

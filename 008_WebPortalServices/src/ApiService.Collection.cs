@@ -10,17 +10,11 @@ using Dapper.Contrib.Extensions;
 using Microsoft.Extensions.Logging;
 using MySqlConnector;
 using WebPortal.Types;
-using WebPortal.SharedServices;
 using xLab.Types;
-using WebPortal.Services.EventedMessage;
 using Newtonsoft.Json;
 
-using static xLab.Types.xDbHelpers;
 using WebPortal.Services;
 using System.Security.Policy;
-using xLab.Utils;
-using xLab.Encryption;
-using xLab.Stateful;
 using System.ComponentModel.DataAnnotations;
 using xLab.Enums;
 

@@ -7,8 +7,6 @@ using Dapper;
 using Microsoft.Extensions.Logging;
 using MySqlConnector;
 using WebPortal.Types;
-using xLab.Stateful;
-using xLab.Utils;
 
 namespace WebPortal.Services
 {

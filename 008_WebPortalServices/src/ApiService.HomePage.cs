@@ -7,7 +7,6 @@ using Dapper.Contrib.Extensions;
 using Microsoft.Extensions.Logging;
 using MySqlConnector;
 using WebPortal.Types;
-using WebPortal.SharedServices;
 using xLab.Types;
 
 namespace WebPortal.Services

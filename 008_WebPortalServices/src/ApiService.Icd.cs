@@ -9,9 +9,7 @@ using Dapper.Contrib.Extensions;
 using Microsoft.Extensions.Logging;
 using MySqlConnector;
 using WebPortal.Types;
-using WebPortal.SharedServices;
 
-using static xLab.Types.xDbHelpers;
 
 namespace WebPortal.Services
 {

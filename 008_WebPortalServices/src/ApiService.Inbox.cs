@@ -7,7 +7,6 @@ using Microsoft.Extensions.Logging;
 using MySqlConnector;
 using WebPortal.Types;
 
-using static xLab.Types.xDbHelpers;
 
 namespace WebPortal.Services
 {

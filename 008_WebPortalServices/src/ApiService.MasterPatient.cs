@@ -12,13 +12,9 @@ using Microsoft.Extensions.Logging;
 using MySqlConnector;
 using Newtonsoft.Json;
 using WebPortal.Types;
-using WebPortal.SharedServices;
 using xLab.Types;
-using WebPortal.Services.EventedMessage;
 using DataGridColumn = WebPortal.Types.DataGridColumn;
 
-using static xLab.Types.xDbHelpers;
-using xLab.Utils;
 using WebPortal.Services;
 
 namespace WebPortal.Services

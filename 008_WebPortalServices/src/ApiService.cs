@@ -10,12 +10,7 @@ using Microsoft.Extensions.Logging;
 using MySqlConnector;
 using Newtonsoft.Json;
 using WebPortal.Types;
-using WebPortal.SharedServices;
-using WebPortal.SharedServices.Models;
-using WebPortal.SharedServices.Utils;
-using xLab.Stateful;
 using xLab.Types;
-using xLab.Utils;
 
 namespace WebPortal.Services
 {
