@@ -105,6 +105,9 @@ namespace WebPortal.Services
         public async Task NotifyAboutNewInsuranceCompany(object payload_)
             => await PostInternal("insurance/create", payload_);
 
+        public async Task SendAPQuery(string sampleId_, System.Threading.CancellationToken token_)
+            => await PostInternal("sample/apquery", new { sampleId = sampleId_ });
+
         public async Task<T> ListContainers<T>(object payload_)
         {
             // The response is read as a stream and deserialized into T; an empty body yields the
