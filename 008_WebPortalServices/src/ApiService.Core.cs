@@ -54,21 +54,24 @@ namespace WebPortal.Services
 
         public async Task<Exception> ClientTransaction(string clientId_, Func<MySqlConnection, MySqlTransaction, CancellationToken, Task> work_)
         {
-            var (db, txn) = await ClientTransaction(clientId_, CancellationToken.None);
-            using (db)
-            using (txn)
+            MySqlConnection db = null;
+            MySqlTransaction txn = null;
+            try
             {
-                try
-                {
-                    await work_(db, txn, CancellationToken.None);
-                    await txn.CommitAsync();
-                    return null;
-                }
-                catch (Exception ex)
-                {
+                (db, txn) = await ClientTransaction(clientId_, CancellationToken.None);
+                await work_(db, txn, CancellationToken.None);
+                await txn.CommitAsync();
+                return null;
+            }
+            catch (Exception ex)
+            {
+                if (txn?.Connection != null)
                     await txn.RollbackAsync();
-                    return ex;
-                }
+                return ex;
+            }
+            finally
+            {
+                db?.Dispose();
             }
         }
     }

@@ -105,7 +105,7 @@ namespace WebPortal.Types
     }
 
     public class InboxReqModel : SyncfusionGridReqModel { }
-    public class VisitListReqModel : SyncfusionGridReqModel { public int PatientId { get; set; } }
+    public class VisitListReqModel : SyncfusionGridReqModel { }
 
     public class PatientLookupReqModel : SyncfusionGridReqModel
     {

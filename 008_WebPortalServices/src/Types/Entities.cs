@@ -10,7 +10,7 @@ namespace WebPortal.Types
         [Write(false)] public int Patient_id { get => patient_id; set => patient_id = value; }
         public string patient_id_uuid { get; set; }
         [Write(false)] public string PatientIdUuid { get => patient_id_uuid; set => patient_id_uuid = value; }
-        public string Patient_mrn { get; set; }
+        [System.ComponentModel.DataAnnotations.Required] public string Patient_mrn { get; set; }
         public string Patient_lname { get; set; }
         public string Patient_fname { get; set; }
         public string Patient_initial { get; set; }
