@@ -8,6 +8,7 @@ static class Program
     {
         switch (args.Length > 0 ? args[0] : "")
         {
+            case "008": return await Example008.Run();
             default:
                 Console.WriteLine("usage: Examples 001|003|009");
                 return 2;
