@@ -29,7 +29,7 @@ namespace WebPortal.Services
                 case "New":
                     // The MRN is claimed before the insert transaction starts. If the insert
                     // fails, the claimed number is not given back here.
-                    if (mpo_.Patient.Patient_mrn.IsEmptyOrAutoRn()) mpo_.Patient.Patient_mrn = ClaimNextVrn();
+                    if (mpo_.Patient.Patient_mrn.IsEmptyOrAutoRn()) mpo_.Patient.Patient_mrn = ClaimNextMrn();
 
                     var ex = await apidb.ClientTransaction(clientId_, async (db, txn, ct) =>
                     {

@@ -716,7 +716,7 @@ WHERE sid = @SampleId;
                 // A non-empty Data is treated as failure, so no new-patient notice is sent.
                 if (resp.Data.Values.Count > 0)
                 {
-                    return validateResult;
+                    return resp.Data.Values;
                 }
 
                 // The notice uses the first visit and its first sample, so that visit must hold at
@@ -758,7 +758,7 @@ WHERE sid = @SampleId;
 
             if (resp1.Data.Values.Count > 0)
             {
-                return validateResult;
+                return resp1.Data.Values;
             }
 
             return validateResult;

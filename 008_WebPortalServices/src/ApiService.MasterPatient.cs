@@ -39,8 +39,6 @@ namespace WebPortal.Services
                     // Update the patient record(s)...
                     foreach (var p in mpo_.Patients)
                     {
-                        p.lastmodified = utcNow;
-                        
                         var sql = new StringBuilder();
                         foreach (var col in p.AllColumns().Cast<DataGridColumn>().Where(c => c.IsRequired))
                             sql.AppendLine($"AND `{col.ColumnName}` IS NOT NULL");
@@ -60,6 +58,8 @@ namespace WebPortal.Services
                                 return errorList;
                             }
                         }
+                        
+                        p.lastmodified = utcNow;
                         
                         if (p.patient_id <= 0)
                             p.patient_id = await clientDb.InsertAsync(p, clientTxn);

@@ -99,29 +99,33 @@ namespace WebPortal.Types
     {
         private static bool IsValue(Type t) => (Nullable.GetUnderlyingType(t) ?? t) is var u && (u.IsPrimitive || u.IsEnum || u == typeof(string) || u == typeof(decimal) || u == typeof(DateTime));
 
-        /// <summary>Collects the differing values of the two record trees, member by member and list element by index.</summary>
-        public static void DiffTo(this object was_, object now_, DiffContextContainer diff_, eDiffMode mode_)
+        /// <summary>Collects the differing values of the two record trees, member by member and list element by index;
+        /// a record holding a changed one counts as changed too. A stored (not "New") record the first tree lacks is not compared.</summary>
+        public static bool DiffTo(this object was_, object now_, DiffContextContainer diff_, eDiffMode mode_)
         {
             diff_.Root ??= now_;
-            if (now_ == null) return;
+            if (now_ == null || was_ == null && (string)now_.GetType().GetProperty("recordstatus")?.GetValue(now_) != "New") return false;
+            var changed = false;
             foreach (var p in now_.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
                 if (!p.CanRead || !p.CanWrite || p.Name == "recordstatus" || p.GetIndexParameters().Length > 0) continue;
                 var a = was_ == null ? null : p.GetValue(was_);
                 var b = p.GetValue(now_);
+                var inner = false;
                 if (IsValue(p.PropertyType))
-                {
-                    if (!Equals(a, b)) diff_.Changes.Add((now_, p.Name, a, b));
-                }
+                    inner = !Equals(a, b);
                 else if (b is IList lb)
                 {
                     var la = a as IList;
                     for (int i = 0; i < lb.Count; i++)
-                        DiffTo(la != null && i < la.Count ? la[i] : null, lb[i], diff_, mode_);
+                        inner |= DiffTo(la != null && i < la.Count ? la[i] : null, lb[i], diff_, mode_);
                 }
                 else if (b != null)
-                    DiffTo(a, b, diff_, mode_);
+                    inner = DiffTo(a, b, diff_, mode_);
+                if (inner) diff_.Changes.Add((now_, p.Name, a, b));
+                changed |= inner;
             }
+            return changed;
         }
 
         /// <summary>The compared-to patient with each changed record marked "Dirty" (records never stored stay "New"), or null when nothing differs.</summary>
