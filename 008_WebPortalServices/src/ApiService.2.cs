@@ -15,6 +15,32 @@ namespace WebPortal.Services
     {
         #region Saving
 
+        /// <summary>
+        /// Saves what the order entry form sends in one transaction of the user's tenant: a patient
+        /// without id is added, otherwise modified; LORVOLIX is told after the commit. Rolls back
+        /// when a step throws.
+        /// </summary>
+        public async Task SaveOrder(ClaimsPrincipal user_, OrderContext model_, LorvolixHttpClient lorvolix_)
+        {
+            var token = System.Threading.CancellationToken.None;
+            var (clientDb, clientTxn) = await apidb.ClientTransaction(user_.GetClientId(), token);
+            try
+            {
+                var sob = new SaveOperationBundle { ClientId = user_.GetClientId(), Model = model_, ClientDb = clientDb,
+                    ClientTxn = clientTxn, Token = token, Lorvolix = lorvolix_, User = user_ };
+
+                await (model_.Patient.id <= 0 ? TryAddPatient(sob) : TryModifyPatient(sob));
+            }
+            finally
+            {
+                if (clientTxn?.Connection != null)
+                    await clientTxn.RollbackAsync();
+
+                if (clientDb != null)
+                    await clientDb.CloseAsync();
+            }
+        }
+
         #region Saving Helpers
 
         private async Task TryAddPatient(SaveOperationBundle sob)
