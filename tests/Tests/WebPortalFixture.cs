@@ -7,25 +7,28 @@ using WebPortal.Services;
 using Xunit;
 
 // One portal, LIS and tenant database set for every 008 test class (collection "WebPortal", run one
-// class at a time): databases t008_portal, t008_xlab and tenant "acme" = t008_wp_acme, made anew from
-// the shipped schemas, and an ApiService built from an appsettings.json with that ApiDb section.
+// class at a time): databases PortalDb, XLabDb and tenant "acme" = TenantDb (named after the checkout's
+// folder, so two checkouts don't share them), made anew from the shipped schemas, and an ApiService
+// built from an appsettings.json with that ApiDb section.
 public class WebPortalFixture
 {
     public const string Tenant = "acme";
     public const string Server = "Server=127.0.0.1;Port=3306;User ID=backend;Password=backend;AllowUserVariables=true";
     public static readonly string Root = FindRoot();
-    public readonly string SettingsPath = Path.Combine(Path.GetTempPath(), "t008_appsettings.json");
+    static readonly string Prefix = "t008_" + System.Text.RegularExpressions.Regex.Replace(Path.GetFileName(Root), "[^A-Za-z0-9]", "_") + "_";
+    public static readonly string PortalDb = Prefix + "portal", XLabDb = Prefix + "xlab", TenantDb = Prefix + "wp_" + Tenant;
+    public readonly string SettingsPath = Path.Combine(Path.GetTempPath(), Prefix + "appsettings.json");
     public readonly ApiService Api;
 
     public WebPortalFixture()
     {
-        Recreate("t008_portal", "008_WebPortalServices/sql/portal.sql");
-        Recreate("t008_xlab", "stubs/xLab/xlab.sql");
-        Recreate("t008_wp_" + Tenant, "008_WebPortalServices/sql/client.sql");
+        Recreate(PortalDb, "008_WebPortalServices/sql/portal.sql");
+        Recreate(XLabDb, "stubs/xLab/xlab.sql");
+        Recreate(TenantDb, "008_WebPortalServices/sql/client.sql");
         string Db(string name) =>
             "{\"server\":\"127.0.0.1\",\"port\":3306,\"user\":\"backend\",\"password\":\"backend\",\"database\":\"" + name + "\"}";
-        File.WriteAllText(SettingsPath, "{\"ApiDb\":{\"portal\":" + Db("t008_portal") + ",\"xlab\":" + Db("t008_xlab")
-            + ",\"client_prefix\":" + Db("t008_wp_") + "}}");
+        File.WriteAllText(SettingsPath, "{\"ApiDb\":{\"portal\":" + Db(PortalDb) + ",\"xlab\":" + Db(XLabDb)
+            + ",\"client_prefix\":" + Db(Prefix + "wp_") + "}}");
         Api = new ApiService(SettingsPath, NullLogger<ApiService>.Instance);
     }
 
@@ -44,7 +47,7 @@ public class WebPortalFixture
         cn.Execute(File.ReadAllText(Path.Combine(Root, schema)));
     }
 
-    // Runs SQL on one of the three databases ("t008_xlab", "t008_wp_acme", ...).
+    // A connection to one of the three databases (XLabDb, TenantDb, PortalDb).
     public static MySqlConnection Open(string db) => new MySqlConnection(Server + ";Database=" + db);
 }
 
