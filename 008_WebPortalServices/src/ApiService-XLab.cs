@@ -245,9 +245,7 @@ namespace WebPortal.Services
                     await AddInsuranceCompany(clientId, entity);
                 }
 
-                // The secondary insurer's Idx is written to pinsid, the same field the primary
-                // uses, so when both are present this overwrites the primary.
-                visit.VisitInsurance.pinsid = entity.Idx;
+                visit.VisitInsurance.sinsid = entity.Idx;
             }
 
             // Mark for update

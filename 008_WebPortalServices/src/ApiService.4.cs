@@ -104,7 +104,7 @@ namespace WebPortal.Services
             {
                 Nullable<int> coWho = await GetOrAddUser(sysUsers, xLabPatient.visit.sample.collectedBy,
                     xLabPatient.visit.sample.s_bycollected, clientId);
-                visit.Samples[0].Orderedby = coWho;
+                visit.Samples[0].Collectedby = coWho;
             }
 
             if (visit.Samples[0].recordstatus == "Existing")
@@ -140,8 +140,8 @@ namespace WebPortal.Services
             {
                 enabled     = true,
                 code        = tempuser.ucode,
-                lastName    = tempuser.UFname,
-                firstName   = tempuser.ULname,
+                lastName    = tempuser.ULname,
+                firstName   = tempuser.UFname,
                 username    = tempuser.ULogin,
                 password    = PasswordHash.HashPassword(tempuser.UPassword),
                 homePage    = "/portal/inbox"
@@ -176,8 +176,8 @@ namespace WebPortal.Services
                 {
                     enabled     = true,
                     code        = tempuser.doc_code,
-                    lastName    = tempuser.doc_fname,
-                    firstName   = tempuser.doc_lname,
+                    lastName    = tempuser.doc_lname,
+                    firstName   = tempuser.doc_fname,
                     username    = tempuser.doc_code,
                     homePage    = "/portal/inbox"
                 };
@@ -224,6 +224,7 @@ namespace WebPortal.Services
 
                 MpSampleMed.med_idx = med.Idx;
                 MpSampleMed.hrs = itm.sd_hrs;
+                MpSampleMed.sHrs = SampleMedication.ReturnAge(itm.sd_hrs);
                 MpSampleMed.name = med.Name;
 
                 SampleMedication found = visit.Samples[0].Medications.Find((m) => { return m.med_idx == MpSampleMed.med_idx; });
