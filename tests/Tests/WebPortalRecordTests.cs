@@ -185,7 +185,7 @@ public class WebPortalRecordTests
         Assert.Equal(new[] { "V-B", v.Visitid }, sorted.Result.Select(r => r.visitId).ToArray());
         var withIns = await api.PagedGetVisitWithInsuranceByPk(T, v.Idx.ToString());
         Assert.Equal(v.Visitid, Assert.Single(withIns.Result).visitId);
-        Assert.Empty((await api.PagedGetVisitWithInsuranceByPk(T, v2.Idx.ToString())).Result);
+        Assert.Single((await api.PagedGetVisitWithInsuranceByPk(T, v2.Idx.ToString())).Result); // a new visit gets its (new) insurance record
     }
 
     [Fact]
