@@ -13,6 +13,11 @@ DB_PORT=3306
 db_up() { mariadb --protocol=tcp -h 127.0.0.1 -P $DB_PORT -uroot -e 'select 1' >/dev/null 2>&1 ||
           mariadb --protocol=tcp -h 127.0.0.1 -P $DB_PORT -ubackend -pbackend -e 'select 1' >/dev/null 2>&1; }
 
+wait_port() { # name, port: until something listens there (60 s)
+    for i in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/$2) 2>/dev/null && return 0; sleep 1; done
+    cat "$RUN/$1.log"; return 1
+}
+
 start_bg() { # name, command...
     local name=$1; shift
     "$@" >"$RUN/$name.log" 2>&1 &
@@ -32,6 +37,8 @@ start() {
             GRANT ALL PRIVILEGES ON *.* TO 'backend'@'%' WITH GRANT OPTION; FLUSH PRIVILEGES;"
     fi
     # stand-ins
+    start_bg portalpeers dotnet "$ROOT/stubs/PortalPeers/bin/Debug/net10.0/PortalPeers.dll" 5080
+    wait_port portalpeers 5080 || exit 1
 }
 
 stop() {
