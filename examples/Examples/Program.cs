@@ -8,6 +8,9 @@ static class Program
     {
         switch (args.Length > 0 ? args[0] : "")
         {
+            case "001": return await Example001.Run();
+            case "003": return Example003.Run();
+            case "009": return await Example009.Run();
             default:
                 Console.WriteLine("usage: Examples 001|003|009");
                 return 2;

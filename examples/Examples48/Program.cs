@@ -8,6 +8,7 @@ static class Program
     {
         switch (args.Length > 0 ? args[0] : "")
         {
+            case "002": return Example002.Run();
             default:
                 Console.WriteLine("usage: Examples48.exe 002");
                 return 2;
