@@ -10,8 +10,9 @@ static class Program
         {
             case "007": return Example007.Run();
             case "006": return Example006.Run();
+            case "002": return Example002.Run();
             default:
-                Console.WriteLine("usage: Examples48.exe 002");
+                Console.WriteLine("usage: Examples48.exe 002|006|007");
                 return 2;
         }
     }
