@@ -1,5 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Security.Claims;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
 using Dapper;
 using Microsoft.Extensions.Logging.Abstractions;
 using MySqlConnector;
@@ -49,6 +55,18 @@ public class WebPortalFixture
 
     // A connection to one of the three databases (XLabDb, TenantDb, PortalDb).
     public static MySqlConnection Open(string db) => new MySqlConnection(Server + ";Database=" + db);
+
+    // stubs/PortalPeers (scripts/services.sh): the Web Portal Client at its root, LORVOLIX under api/lorvolix/.
+    public static readonly string Peers = Environment.GetEnvironmentVariable("PORTAL_CLIENT_URL") ?? "http://127.0.0.1:5080/";
+    public LorvolixHttpClient Lorvolix(ClaimsPrincipal user) => new(Api, new HttpClient { BaseAddress = new Uri(Peers + "api/lorvolix/") }, user);
+
+    // What LORVOLIX's notification routes recorded (route, body), after the first `skip`.
+    public static async Task<List<(string Route, string Body)>> Told(int skip = 0)
+    {
+        using var http = new HttpClient();
+        return JsonNode.Parse(await http.GetStringAsync(Peers + "api/lorvolix/received")).AsArray()
+            .Skip(skip).Select(n => ((string)n["route"], (string)n["body"])).ToList();
+    }
 }
 
 [CollectionDefinition("WebPortal")]

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
-using System.Net.Sockets;
 using System.Security.Claims;
 using System.Threading.Tasks;
 using Dapper;
@@ -16,13 +13,14 @@ using Sort = WebPortal.Types.SyncfusionGridReqModel.SortModel;
 
 // 008's patient-record jobs (issue 6): record numbers, patients, visits, samples, master patient,
 // order entry, collection, sample report, inbox and dashboard, on tenant "acme" of the shared fixture.
-// LORVOLIX is a small in-test HTTP listener that records what it is told.
+// LORVOLIX is the stand-in in stubs/PortalPeers; what it was told is read back from it.
 [Collection("WebPortal")]
 public class WebPortalRecordTests
 {
     const string T = WebPortalFixture.Tenant;
     readonly ApiService api;
-    public WebPortalRecordTests(WebPortalFixture f) { api = f.Api; }
+    readonly WebPortalFixture fx;
+    public WebPortalRecordTests(WebPortalFixture f) { fx = f; api = f.Api; }
 
     static T1 Q<T1>(string sql, object p = null, string db = null)
     {
@@ -53,33 +51,6 @@ public class WebPortalRecordTests
     }
     static ClaimsPrincipal User() => new ClaimsPrincipal(new ClaimsIdentity(new[] {
         new Claim("client_id", T), new Claim(ClaimTypes.NameIdentifier, "7"), new Claim("physician_id", "3") }, "test"));
-
-    // Stands in for LORVOLIX: records each request's route and body, answers 200 when the token header came.
-    sealed class Peer : IDisposable
-    {
-        readonly HttpListener l = new HttpListener();
-        public readonly List<(string Route, string Body)> Got = new();
-        public readonly LorvolixHttpClient Client;
-        public Peer(ApiService api)
-        {
-            var t = new TcpListener(IPAddress.Loopback, 0); t.Start();
-            var url = $"http://127.0.0.1:{((IPEndPoint)t.LocalEndpoint).Port}/"; t.Stop();
-            l.Prefixes.Add(url); l.Start();
-            _ = Task.Run(async () =>
-            {
-                while (true)
-                {
-                    HttpListenerContext c;
-                    try { c = await l.GetContextAsync(); } catch { return; }
-                    using (var r = new StreamReader(c.Request.InputStream)) lock (Got) Got.Add((c.Request.Url.AbsolutePath.TrimStart('/'), r.ReadToEnd()));
-                    c.Response.StatusCode = c.Request.Headers["X-LORVOLIX-TOKEN"] == null ? 401 : 200;
-                    c.Response.Close();
-                }
-            });
-            Client = new LorvolixHttpClient(api, new HttpClient { BaseAddress = new Uri(url) }, User());
-        }
-        public void Dispose() => l.Close();
-    }
 
     // A new patient with one visit, insurance, sample (<AUTO> numbers), a GLU order with an ICD and a medication.
     static MasterPatientObject NewMpo(string lname, string sampleRn = "<AUTO>") => new MasterPatientObject
@@ -303,34 +274,34 @@ public class WebPortalRecordTests
     [Fact]
     public async Task SaveChanges_NewChangedStaleAndUnchanged()
     {
-        using var peer = new Peer(api);
+        var (lorvolix, told) = (fx.Lorvolix(User()), (await WebPortalFixture.Told()).Count);
         var mpo = NewMpo("Changes");
         var sample = mpo.Patient.Visits[0].Samples[0];
         mpo.Visit = mpo.Patient.Visits[0]; mpo.Patient.Visits.Clear();
         mpo.Visit.Samples.Clear(); mpo.Sample = sample;
-        Assert.Empty(await api.SaveChanges(T, mpo, peer.Client));
+        Assert.Empty(await api.SaveChanges(T, mpo, lorvolix));
         var pid = mpo.Patient.patient_id;
         Assert.True(pid > 0);
         Assert.Equal(1, Count("orders WHERE sample_sid=@sid", new { sample.sid }));
-        var told = Assert.Single(peer.Got);
-        Assert.Equal("patients/create", told.Route);
-        Assert.Contains($"\"patientId\":{pid}", told.Body);
+        var got = Assert.Single(await WebPortalFixture.Told(told));
+        Assert.Equal("patients/create", got.Route);
+        Assert.Contains($"\"patientId\":{pid}", got.Body);
 
         Exec("UPDATE patient SET lastmodified='2024-01-02 03:04:05' WHERE patient_id=@pid", new { pid });
         var edit = await Read(pid, mpo.Visit.Idx, sample.sid);
         edit.Patient.Patient_lname = "Changed";
-        Assert.Empty(await api.SaveChanges(T, edit, peer.Client));
+        Assert.Empty(await api.SaveChanges(T, edit, lorvolix));
         Assert.Equal("Changed", Q<string>("SELECT patient_lname FROM patient WHERE patient_id=@pid", new { pid }));
 
         var moved = await Read(pid, mpo.Visit.Idx, sample.sid);
         moved.Visit.Room = "R7";
-        Assert.Empty(await api.SaveChanges(T, moved, peer.Client));
+        Assert.Empty(await api.SaveChanges(T, moved, lorvolix));
         Assert.Equal("R7", Q<string>("SELECT room FROM visit WHERE idx=@Idx", new { mpo.Visit.Idx }));
 
         var stale = await Read(pid, mpo.Visit.Idx, sample.sid);
         Exec("UPDATE patient SET lastmodified='2024-02-02 00:00:00' WHERE patient_id=@pid", new { pid });
         stale.Patient.Patient_lname = "Stale";
-        var err = Assert.Single(await api.SaveChanges(T, stale, peer.Client));
+        var err = Assert.Single(await api.SaveChanges(T, stale, lorvolix));
         Assert.Equal(2, err.ErrorCode);
         Assert.Equal("Patient", err.FieldName);
         Assert.Equal("Changed", Q<string>("SELECT patient_lname FROM patient WHERE patient_id=@pid", new { pid }));
@@ -339,26 +310,26 @@ public class WebPortalRecordTests
         Exec($"CREATE TRIGGER {WebPortalFixture.TenantDb}_touch BEFORE UPDATE ON patient FOR EACH ROW SET NEW.island = 'touched'");
         try
         {
-            Assert.Empty(await api.SaveChanges(T, same, peer.Client));
+            Assert.Empty(await api.SaveChanges(T, same, lorvolix));
             Assert.Null(Q<string>("SELECT island FROM patient WHERE patient_id=@pid", new { pid }));
         }
         finally { Exec($"DROP TRIGGER {WebPortalFixture.TenantDb}_touch"); }
 
         var dup = NewMpo("Duplicate"); dup.Patient.Patient_mrn = mpo.Patient.Patient_mrn;
-        Assert.Contains("Failed to Insert Patient", Assert.Single(await api.SaveChanges(T, dup, peer.Client)).ErrorText);
-        Assert.Single(peer.Got);
+        Assert.Contains("Failed to Insert Patient", Assert.Single(await api.SaveChanges(T, dup, lorvolix)).ErrorText);
+        Assert.Single(await WebPortalFixture.Told(told));
     }
 
     [Fact]
     public async Task SaveMasterPatient_WritesPatientsThenQueriesEachSample()
     {
-        using var peer = new Peer(api);
+        var (lorvolix, told) = (fx.Lorvolix(User()), (await WebPortalFixture.Told()).Count);
         TestId("GLU");
         var u = Guid.NewGuid().ToString("N")[..6];
         Patient P(string rn) => new Patient { Patient_mrn = "M" + rn, patient_id_uuid = Guid.NewGuid().ToString(), Patient_lname = "Mass",
             Visits = { new Visit { Visitid = "V" + rn, VisitInsurance = new VisitInsurance { ppolicynumber = "MP" }, Samples = { new Sample { sample_id = rn } } } } };
         var mpo = new MasterPatientObject { Patients = { P("SA" + u), P("SB" + u) }, Tests = { new TestOrder { TestCode = "GLU", Priority = "S" } } };
-        Assert.Empty(await api.SaveMasterPatient(T, mpo, peer.Client));
+        Assert.Empty(await api.SaveMasterPatient(T, mpo, lorvolix));
         foreach (var p in mpo.Patients)
         {
             var s = p.Visits[0].Samples[0];
@@ -366,28 +337,29 @@ public class WebPortalRecordTests
             Assert.Equal("MP", Q<string>("SELECT ppolicynumber FROM visitinsurance WHERE visit=@Idx", new { Idx = p.Visits[0].Idx }));
             Assert.Equal("S", Q<string>("SELECT priority FROM orders WHERE sample_sid=@sid", new { s.sid }));
         }
-        Assert.Equal(new[] { "sample/apquery", "sample/apquery" }, peer.Got.Select(g => g.Route).ToArray());
-        Assert.Contains("SA" + u, peer.Got[0].Body);
+        var got = await WebPortalFixture.Told(told);
+        Assert.Equal(new[] { "sample/apquery", "sample/apquery" }, got.Select(g => g.Route).ToArray());
+        Assert.Contains("SA" + u, got[0].Body);
 
         // Saved again with the lastmodified it was read with: written; with an older one: refused.
         var first = mpo.Patients[0];
         first.lastmodified = Q<DateTime>("SELECT lastmodified FROM patient WHERE patient_id=@patient_id", new { first.patient_id });
         first.Patient_lname = "Mass2";
-        Assert.Empty(await api.SaveMasterPatient(T, new MasterPatientObject { Patients = { first } }, peer.Client));
+        Assert.Empty(await api.SaveMasterPatient(T, new MasterPatientObject { Patients = { first } }, lorvolix));
         Assert.Equal("Mass2", Q<string>("SELECT patient_lname FROM patient WHERE patient_id=@patient_id", new { first.patient_id }));
         first.lastmodified = new DateTime(2000, 1, 1); first.Patient_lname = "Mass3";
-        Assert.Equal("Patient", Assert.Single(await api.SaveMasterPatient(T, new MasterPatientObject { Patients = { first } }, peer.Client)).FieldName);
+        Assert.Equal("Patient", Assert.Single(await api.SaveMasterPatient(T, new MasterPatientObject { Patients = { first } }, lorvolix)).FieldName);
         Assert.Equal("Mass2", Q<string>("SELECT patient_lname FROM patient WHERE patient_id=@patient_id", new { first.patient_id }));
 
         var unknown = new MasterPatientObject { Patients = { P("SC" + u) }, Tests = { new TestOrder { TestCode = "NOPE" } } };
-        Assert.Contains("NOPE", Assert.Single(await api.SaveMasterPatient(T, unknown, peer.Client)).ErrorText);
-        Assert.Equal(3, peer.Got.Count);
+        Assert.Contains("NOPE", Assert.Single(await api.SaveMasterPatient(T, unknown, lorvolix)).ErrorText);
+        Assert.Equal(3, (await WebPortalFixture.Told(told)).Count);
     }
 
     [Fact]
     public async Task SaveOrder_AddsModifiesAndRollsBack()
     {
-        using var peer = new Peer(api);
+        var (lorvolix, told) = (fx.Lorvolix(User()), (await WebPortalFixture.Told()).Count);
         int glu = TestId("GLU"), chol = TestId("CHOL"), e11 = IcdId("E11"), i10 = IcdId("I10"), asp = MedId("Aspirin"), ibu = MedId("Ibuprofen");
         var ctx = new OrderContext
         {
@@ -400,7 +372,7 @@ public class WebPortalRecordTests
             SampleTestOrders = new() { new() { test = glu, priority = "R", icdIds = new[] { e11, i10 } } },
             SampleMedications = new() { new() { med_idx = asp, sHrs = "3H" } }
         };
-        await api.SaveOrder(User(), ctx, peer.Client);
+        await api.SaveOrder(User(), ctx, lorvolix);
         var sid = ctx.Sample.sid;
         Assert.Equal(ctx.Patient.id, Q<int>("SELECT patientid FROM visit WHERE idx=@id", ctx.Visit));
         Assert.Equal("OE1", Q<string>("SELECT ppolicynumber FROM visitinsurance WHERE visit=@id", ctx.Visit));
@@ -408,32 +380,32 @@ public class WebPortalRecordTests
         var oid = Q<int>("SELECT order_id FROM orders WHERE sample_sid=@sid AND test=@glu AND status='O'", new { sid, glu });
         Assert.Equal(2, Count("order_icd WHERE oid=@oid", new { oid }));
         var medIdx = Q<int>("SELECT idx FROM sample_meds WHERE sid=@sid AND hrs=3 AND med_idx=@asp", new { sid, asp });
-        Assert.Equal("patients/create", Assert.Single(peer.Got).Route);
+        Assert.Equal("patients/create", Assert.Single(await WebPortalFixture.Told(told)).Route);
 
         ctx.Patient.lastName = "Entry2";
         ctx.SampleTestOrders = new() { new() { id = oid, sampleId = sid, test = glu, priority = "S", icdIds = new[] { i10 } }, new() { test = chol, priority = "R" } };
         ctx.SampleMedications = new() { new() { idx = medIdx, sid = sid, med_idx = asp, delPending = true }, new() { med_idx = ibu, sHrs = "1D" } };
-        await api.SaveOrder(User(), ctx, peer.Client);
+        await api.SaveOrder(User(), ctx, lorvolix);
         Assert.Equal("Entry2", Q<string>("SELECT patient_lname FROM patient WHERE patient_id=@id", ctx.Patient));
         Assert.Equal("S", Q<string>("SELECT priority FROM orders WHERE order_id=@oid", new { oid }));
         Assert.Equal($"{i10}", Q<string>("SELECT GROUP_CONCAT(icd_idx) FROM order_icd WHERE oid=@oid", new { oid }));
         var cholOid = Q<int>("SELECT order_id FROM orders WHERE sample_sid=@sid AND test=@chol", new { sid, chol });
         Assert.Equal(ibu, Q<int>("SELECT med_idx FROM sample_meds WHERE sid=@sid AND hrs=24", new { sid }));
         Assert.Equal(1, Count("sample_meds WHERE sid=@sid", new { sid }));
-        Assert.Equal("patients/update", peer.Got[1].Route);
+        Assert.Equal("patients/update", (await WebPortalFixture.Told(told))[1].Route);
 
         ctx.SampleTestOrders = new() { new() { id = cholOid, sampleId = sid, delPending = true } }; ctx.SampleMedications = null;
-        await api.SaveOrder(User(), ctx, peer.Client);
+        await api.SaveOrder(User(), ctx, lorvolix);
         Assert.Equal(oid, Q<int>("SELECT order_id FROM orders WHERE sample_sid=@sid", new { sid }));
         Assert.Equal(1, Count("orders WHERE sample_sid=@sid", new { sid }));
 
         // An existing MRN given explicitly, or an existing accession met after the patient and visit were inserted: nothing stays.
         var counts = Q<(int, int, int)>("SELECT (SELECT COUNT(*) FROM patient), (SELECT COUNT(*) FROM visit), (SELECT COUNT(*) FROM sample)");
         OrderContext Dup(string mrn, string rn) => new OrderContext { Patient = new() { mrn = mrn, lastName = "Dup" }, Visit = new() { visitId = "<AUTO>" }, Sample = new() { sampleRn = rn } };
-        await Assert.ThrowsAsync<WP2ObjectExistsException>(() => api.SaveOrder(User(), Dup(ctx.Patient.mrn, "<AUTO>"), peer.Client));
-        await Assert.ThrowsAsync<WP2ObjectExistsException>(() => api.SaveOrder(User(), Dup("<AUTO>", ctx.Sample.sampleRn), peer.Client));
+        await Assert.ThrowsAsync<WP2ObjectExistsException>(() => api.SaveOrder(User(), Dup(ctx.Patient.mrn, "<AUTO>"), lorvolix));
+        await Assert.ThrowsAsync<WP2ObjectExistsException>(() => api.SaveOrder(User(), Dup("<AUTO>", ctx.Sample.sampleRn), lorvolix));
         Assert.Equal(counts, Q<(int, int, int)>("SELECT (SELECT COUNT(*) FROM patient), (SELECT COUNT(*) FROM visit), (SELECT COUNT(*) FROM sample)"));
-        Assert.Equal(3, peer.Got.Count);
+        Assert.Equal(3, (await WebPortalFixture.Told(told)).Count);
     }
 
     [Fact]

@@ -18,7 +18,8 @@ using static WebPortalFixture;
 public class WebPortalServicesTests
 {
     readonly ApiService api;
-    public WebPortalServicesTests(WebPortalFixture f) { api = f.Api; }
+    readonly WebPortalFixture fx;
+    public WebPortalServicesTests(WebPortalFixture f) { fx = f; api = f.Api; }
 
     static SyncfusionGridReqModel Grid(string field = null, string key = null, int take = -1, int skip = 0,
         string sort = null, string dir = "ascending", Dictionary<string, object> prms = null, bool equal = false) => new()
@@ -328,22 +329,87 @@ INSERT INTO param (module_name, name, value) VALUES ('sex', 'K5M', 'Male'), ('se
         Assert.Equal(2, Scalar<int>("SELECT COUNT(*) FROM lorvolix_tokens WHERE token IN (@t1, @t2)", new { t1, t2 }));
     }
 
-    [Fact]
-    public async Task A_refused_lorvolix_connection_raises_a_problem_details_exception()
+    static readonly ClaimsPrincipal User = new(new ClaimsIdentity(new[] { new Claim("client_id", Tenant) }));
+
+    static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
+        return port;
+    }
 
-        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/api/lorvolix/") };
-        var user = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("client_id", Tenant) }));
-        var lorvolix = new LorvolixHttpClient(api, http, user);
+    [Fact]
+    public async Task Lorvolix_is_told_each_notification_with_a_new_token()
+    {
+        var lorvolix = fx.Lorvolix(User);
+        var (told, tokens) = ((await Told()).Count, Scalar<int>("SELECT COUNT(*) FROM lorvolix_tokens"));
+        await lorvolix.NotifyAboutNewPatient(new { patientId = 1 });
+        await lorvolix.NotifyAboutModifyPatient(new { patientId = 2 });
+        await lorvolix.CancelOrder(new { orderId = 3 });
+        await lorvolix.NotifyAboutNewInsuranceCompany("{\"code\":\"IC\"}");
+        await lorvolix.SendAPQuery("S4", default);
+        Assert.Equal(new[] { ("patients/create", "{\"patientId\":1}"), ("patients/update", "{\"patientId\":2}"), ("patients/order/cancel", "{\"orderId\":3}"),
+            ("insurance/create", "{\"code\":\"IC\"}"), ("sample/apquery", "{\"sampleId\":\"S4\"}") }, await Told(told));
+        Assert.Equal(tokens + 5, Scalar<int>("SELECT COUNT(*) FROM lorvolix_tokens"));
+    }
+
+    [Fact]
+    public async Task Lorvolix_lists_and_labels_the_containers_it_was_given()
+    {
+        var lorvolix = fx.Lorvolix(User);
+        var rn = "LC" + Guid.NewGuid().ToString("N")[..8];
+        await lorvolix.UpdateContainers<UpdateContainer>(new UpdateContainer { sample_rn = rn, containers = {
+            new() { collected_by = "7", tests = { new() { test_code = "GLU", auto_receive = true }, new() { test_code = "NA" } } },
+            new() { tests = { new() { test_code = "CHOL" } } } } });
+        var got = await lorvolix.ListContainers<UpdateContainer>(new { sample_rn = rn });
+        Assert.Equal(rn, got.sample_rn);
+        Assert.Equal(new[] { "7:GLU+,NA-", ":CHOL-" },
+            got.containers.Select(c => c.collected_by + ":" + string.Join(",", c.tests.Select(t => t.test_code + (t.auto_receive ? "+" : "-")))));
+        Assert.Empty((await lorvolix.ListContainers<UpdateContainer>(new { sample_rn = rn + "X" })).containers);
+
+        var labels = await lorvolix.GetLabelsForSample<Newtonsoft.Json.Linq.JArray>(new { sample_rn = rn });
+        Assert.Equal(new[] { rn + "-1", rn + "-2" }, labels.Select(l => (string)l["barcode"]));
+        Assert.Equal(new[] { "GLU", "NA" }, labels[0]["tests"].Values<string>());
+
+        // A refusal (here a request without sample_rn) is an exception naming the endpoint.
+        var ex = await Assert.ThrowsAsync<Exception>(() => lorvolix.GetLabelsForSample<object>(new { }));
+        Assert.Equal("Error calling LORVOLIX: sample/labels/list", ex.Message);
+    }
+
+    [Fact]
+    public async Task A_refused_lorvolix_connection_raises_a_problem_details_exception()
+    {
+        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{FreePort()}/api/lorvolix/") };
+        var lorvolix = new LorvolixHttpClient(api, http, User);
         var tokens = Scalar<int>("SELECT COUNT(*) FROM lorvolix_tokens");
 
         var ex = await Assert.ThrowsAsync<ApiProblemDetailsException>(() => lorvolix.NotifyAboutNewPatient(new { mrn = "1" }));
         Assert.Equal(("Unable to communicate with LORVOLIX", 500, "Network Error"), (ex.Details.Detail, ex.Details.Status, ex.Details.Title));
         await Assert.ThrowsAsync<ApiProblemDetailsException>(() => lorvolix.ListContainers<object>(new { sampleId = "1" }));
         Assert.Equal(tokens + 2, Scalar<int>("SELECT COUNT(*) FROM lorvolix_tokens"));
+    }
+
+    // ---------- Web Portal Client ----------
+
+    [Fact]
+    public async Task The_web_portal_client_answers_its_version_and_posts()
+    {
+        var on = await api.IsServerOnLine(Peers);
+        Assert.True(on.Success);
+        Assert.StartsWith($"Port# {new Uri(Peers).Port}, Version: ", on.Message);
+        var r = await api.PostMessage(Peers, "patient/refresh", new { command = 1, patientId = "p1" });
+        Assert.Equal((true, "Patient p1 refreshed"), (r.Success, r.Message));
+        r = await api.PostMessage(Peers, "patient/refresh", new { command = 1 });
+        Assert.Equal((false, (string)null), (r.Success, r.Message));
+
+        var none = $"http://127.0.0.1:{FreePort()}/";
+        on = await api.IsServerOnLine(none, 2);
+        Assert.False(on.Success);
+        Assert.StartsWith($"Failed to connect to {none}. Exception: ", on.Message);
+        r = await api.PostMessage(none, "patient/refresh", new { command = 1, patientId = "p1" }, 2);
+        Assert.False(r.Success);
+        Assert.StartsWith("Failed to connect to the Web Poral Client. Exception: ", r.Message);
     }
 }
