@@ -13,8 +13,14 @@ DB_PORT=3306
 db_up() { mariadb --protocol=tcp -h 127.0.0.1 -P $DB_PORT -uroot -e 'select 1' >/dev/null 2>&1 ||
           mariadb --protocol=tcp -h 127.0.0.1 -P $DB_PORT -ubackend -pbackend -e 'select 1' >/dev/null 2>&1; }
 
-wait_port() { # name, port: until something listens there (60 s)
-    for i in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/$2) 2>/dev/null && return 0; sleep 1; done
+wait_port() { # name, port: until the process we started listens there (60 s); if it died or doesn't, its log
+    local pid ino; pid=$(cat "$RUN/$1.pid")
+    for i in $(seq 60); do
+        kill -0 "$pid" 2>/dev/null || break
+        ino=$(awk -v p=":$(printf %04X "$2")" '$4 == "0A" && substr($2, length($2) - 4) == p { print "socket:\\[" $10 "\\]" }' /proc/net/tcp /proc/net/tcp6 | paste -sd'|')
+        [ -n "$ino" ] && ls -l "/proc/$pid/fd" 2>/dev/null | grep -qE "$ino" && return 0
+        sleep 1
+    done
     cat "$RUN/$1.log"; return 1
 }
 

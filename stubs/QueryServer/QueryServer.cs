@@ -35,7 +35,6 @@ static class QueryServer
 
         XElement qs = XElement.Load(args[0]).Element("qs");
         var listener = new TcpListener(IPAddress.Parse(qs.Element("qsip").Value), int.Parse(qs.Element("qsport").Value));
-        listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         listener.Start();
         Console.WriteLine("Query server listening on " + listener.LocalEndpoint);
 

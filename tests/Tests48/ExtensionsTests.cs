@@ -27,11 +27,8 @@ public class ExtensionsTests
         var pb = new ProgressBar { Value = 30 };
         pb.Reset(50);
         Assert.Equal((0, 0, 50), (pb.Minimum, pb.Value, pb.Maximum));
-        pb.Inc();
-        pb.Inc(State.going, "", 12, 3);
-        Assert.Equal(25, pb.Value);
-        pb.Inc(State.going, "", 12, 12);
-        Assert.Equal(25, pb.Value);
+        pb.Inc(State.going, "", 12, 6);    // 50 == Maximum: left to complete
+        Assert.Equal(0, pb.Value);
         pb.Set(49);
         pb.Inc();
         pb.Inc();

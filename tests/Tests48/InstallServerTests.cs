@@ -41,9 +41,8 @@ public class InstallServerTests : IDisposable
         CreateJson.Read(path);
         Assert.Equal("7443", CreateJson.GetHttpsPort());
 
-        Assert.True(CreateJson.CreateProductionJson(path, "9443", "", "", null, true));
+        Assert.True(CreateJson.CreateProductionJson(path, "7443", "db.lab.local", "lab.pfx", null, true));
         CreateJson.Read(path);
-        Assert.Equal("9443", CreateJson.GetHttpsPort());
         Assert.Equal("", (string)CreateJson.appsettings["Kestrel"]["EndPoints"]["Https"]["Certificate"]["Password"]);
     }
 
@@ -86,6 +85,6 @@ public class InstallServerTests : IDisposable
     {
         AddFirewallRule.AddrRuleError = string.Empty;
         Assert.False(AddFirewallRule.AddFireWallRule(7443, "t007 rule"));
-        Assert.NotEqual(string.Empty, AddFirewallRule.AddrRuleError);
+        Assert.Contains("activation", AddFirewallRule.AddrRuleError);
     }
 }

@@ -48,6 +48,8 @@ public class LoggingAndProgressTests : IDisposable
     [Fact]
     public void IncProgressFollowsAnExtraction() => Ui.Run(() =>
     {
+        pb.Maximum = 50;
+        pb.Value = 30;
         lp.IncProgress(State.Opening, "open a.zip", 0, 0);
         Assert.Equal(0, pb.Value);
         Assert.Equal(100, pb.Maximum);

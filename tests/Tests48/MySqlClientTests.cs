@@ -5,18 +5,20 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using MySqlClient;
 using Xunit;
 
-// Runs its own query server (stubs/QueryServer) on port 10016, so the reconnect test can stop it.
+// Runs its own query server (stubs/QueryServer) on a free port, so the reconnect test can stop it. Its
+// database and settings file are named after the checkout's folder, so two checkouts don't share them.
 public class QueryServerFixture : IDisposable
 {
-    public const string Db = "t006_mysqlclient";
-    const int Port = 10016;
-    readonly string m_dir = Path.GetDirectoryName(new Uri(typeof(QueryServerFixture).Assembly.CodeBase).LocalPath);
-    readonly string m_xml = Path.Combine(Path.GetTempPath(), "t006_xQueryClient.xml");
+    static readonly string m_dir = Path.GetDirectoryName(new Uri(typeof(QueryServerFixture).Assembly.CodeBase).LocalPath);
+    public static readonly string Db = "t006_" + Regex.Replace(Path.GetFileName(Path.GetFullPath(Path.Combine(m_dir, "../../../../.."))), "[^A-Za-z0-9]", "_");
+    readonly int Port = FreePort();
+    readonly string m_xml = Path.Combine(Path.GetTempPath(), Db + "_xQueryClient.xml");
     Process m_server;
 
     public QueryServerFixture()
@@ -24,7 +26,17 @@ public class QueryServerFixture : IDisposable
         File.WriteAllText(m_xml, "<XQUERYCLIENT><qs><qsip>127.0.0.1</qsip><qsport>" + Port + "</qsport></qs></XQUERYCLIENT>");
         QueryClient.InitializeClient(m_xml);
         StartServer();
-        new MySqlClientProxy("mysql").ExecuteScript("DROP DATABASE IF EXISTS " + Db + "; CREATE DATABASE " + Db + ";");
+        try { new MySqlClientProxy("mysql").ExecuteScript("DROP DATABASE IF EXISTS " + Db + "; CREATE DATABASE " + Db + ";"); }
+        catch { StopServer(); throw; }
+    }
+
+    static int FreePort()
+    {
+        var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
     }
 
     public void StartServer()
