@@ -409,6 +409,20 @@ public class WebPortalRecordTests
     }
 
     [Fact]
+    public async Task SaveOrder_ModifyOfReadRecordsKeepsTheirOtherColumns()
+    {
+        var p = await NewRecord("Keeper"); var v = p.Visits[0]; var s = v.Samples[0];
+        Exec("UPDATE patient SET addr1='A1', patient_id_uuid='U1' WHERE patient_id=@patient_id; UPDATE visit SET ward='W1', height='180' WHERE idx=@Idx; " +
+            "UPDATE sample SET placer='PL', collectedby=5, reviewed=1 WHERE sid=@sid", new { p.patient_id, v.Idx, s.sid });
+        var ctx = new OrderContext { Patient = (await api.GetPatientById(T, p.patient_id.ToString())).ToViewModel(),
+            Visit = (await api.GetVisitById(T, v.Visitid)).ToViewModel(), Sample = (await api.GetSampleByPk(T, s.sid.ToString())).ToViewModel() };
+        ctx.Patient.firstName = "Kept";
+        await api.SaveOrder(User(), ctx, fx.Lorvolix(User()));
+        Assert.Equal("Kept A1 U1 R1 W1 180 PL 5 1", Q<string>("SELECT CONCAT_WS(' ', patient_fname, addr1, patient_id_uuid, room, ward, height, placer, collectedby, reviewed) " +
+            "FROM patient p JOIN visit v ON v.patientid=p.patient_id JOIN sample s ON s.visit_id=v.idx WHERE s.sid=@sid", new { s.sid }));
+    }
+
+    [Fact]
     public async Task UpdateCollectionStatus_MarksOrdersThenSample()
     {
         int glu = TestId("GLU"), chol = TestId("CHOL");

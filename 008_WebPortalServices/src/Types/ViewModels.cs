@@ -24,6 +24,11 @@ namespace WebPortal.Types
         [JsonIgnore] public string patient_sex { get => gender; set => gender = value; }
         [JsonIgnore] public DateTime? patient_dob { get => dob; set => dob = value; }
         [JsonIgnore] public string patient_ssn { get => ssn; set => ssn = value; }
+        // The row's other columns, under the entity's names, so an update of the whole row keeps them.
+        public string patient_id_uuid { get; set; } public string Patient_maiden { get; set; } public string Patient_race { get; set; } public string Patient_ethnicity { get; set; }
+        public string Addr1 { get; set; } public string Addr2 { get; set; } public string City { get; set; } public string State { get; set; } public string Zip { get; set; }
+        public string Country { get; set; } public string Homephone { get; set; } public string Workphone { get; set; } public string Cellphone { get; set; }
+        public string Email { get; set; } public string Island { get; set; } public DateTime? lastmodified { get; set; }
     }
 
     public class VisitViewModel
@@ -32,6 +37,9 @@ namespace WebPortal.Types
         public string visitId { get; set; }
         public DateTime? admitted { get; set; }
         public int? billingCode { get; set; }
+        // The row's other columns, under the entity's names (patient id and MRN come from the patient).
+        public DateTime? dt_visit { get; set; } public string Height { get; set; } public string HeightUnits { get; set; } public string Weight { get; set; }
+        public string WeightUnits { get; set; } public string Room { get; set; } public string Ward { get; set; } public DateTime? lastmodified { get; set; }
     }
 
     public class VisitInsuranceViewModel
@@ -44,6 +52,12 @@ namespace WebPortal.Types
         public int? secondaryInsurance { get; set; }
         public string secondaryPolicy { get; set; }
         public string secondaryGroup { get; set; }
+        // The row's other columns, under the entity's names.
+        public string pplancode { get; set; } public string plastname { get; set; } public string pfirstname { get; set; } public string pmi { get; set; } public string prelationship { get; set; }
+        public string splancode { get; set; } public string slastname { get; set; } public string sfirstname { get; set; } public string smi { get; set; } public string srelationship { get; set; }
+        public string glastname { get; set; } public string gfirstname { get; set; } public string gmi { get; set; } public string gaddr1 { get; set; } public string gaddr2 { get; set; }
+        public string gcity { get; set; } public string gstate { get; set; } public string gzip { get; set; } public string grelationship { get; set; }
+        public bool? workmanscomp { get; set; } public DateTime? lastmodified { get; set; }
     }
 
     public class SampleViewModel
@@ -60,6 +74,9 @@ namespace WebPortal.Types
         public DateTime? dtCollected { get; set; }
         public int? orderedBy { get; set; }
         public int? orderingPhysician { get; set; }
+        // The row's other columns, under the entity's names.
+        public string Placer { get; set; } public string Filler { get; set; } public int? Collectedby { get; set; } public bool reviewed { get; set; }
+        public DateTime? dt_reviewed { get; set; } public DateTime? dt_reported { get; set; } public DateTime? lastmodified { get; set; }
     }
 
     public class SampleOptions
@@ -167,48 +184,56 @@ namespace WebPortal.Types
 
     public static class ViewModelMaps
     {
+        // Copies onto to_ each of its properties that from_ has under the same name and type (the columns above).
+        private static T Cols<T>(this T to_, object from_)
+        {
+            foreach (var p in typeof(T).GetProperties())
+                if (p.CanWrite && from_.GetType().GetProperty(p.Name) is { CanRead: true } f && f.PropertyType == p.PropertyType) p.SetValue(to_, f.GetValue(from_));
+            return to_;
+        }
+
         public static PatientViewModel ToViewModel(this Patient e_) => e_ == null ? null : new PatientViewModel
         {
             id = e_.patient_id, mrn = e_.Patient_mrn, lastName = e_.Patient_lname, firstName = e_.Patient_fname,
             initial = e_.Patient_initial, gender = e_.Patient_sex, dob = e_.Patient_dob, ssn = e_.Patient_ssn
-        };
+        }.Cols(e_);
 
         public static Patient ToEntity(this PatientViewModel m_) => new Patient
         {
             patient_id = m_.id, Patient_mrn = m_.mrn, Patient_lname = m_.lastName, Patient_fname = m_.firstName,
             Patient_initial = m_.initial, Patient_sex = m_.gender, Patient_dob = m_.dob, Patient_ssn = m_.ssn
-        };
+        }.Cols(m_);
 
         public static VisitViewModel ToViewModel(this Visit e_) => e_ == null ? null : new VisitViewModel
         {
             id = e_.Idx, visitId = e_.Visitid, admitted = e_.Admitdatetime, billingCode = e_.BillingCode
-        };
+        }.Cols(e_);
 
         public static Visit ToEntity(this VisitViewModel m_, PatientViewModel patient_) => new Visit
         {
             Idx = m_.id, Visitid = m_.visitId, Admitdatetime = m_.admitted, BillingCode = m_.billingCode,
             Patientid = patient_.id, Patient_mrn = patient_.mrn
-        };
+        }.Cols(m_);
 
         public static VisitInsurance ToEntity(this VisitInsuranceViewModel m_) => new VisitInsurance
         {
             idx = m_.id, visit = m_.visit, pinsid = m_.primaryInsurance, ppolicynumber = m_.primaryPolicy, pgroupnumber = m_.primaryGroup,
             sinsid = m_.secondaryInsurance, spolicynumber = m_.secondaryPolicy, sgroupnumber = m_.secondaryGroup
-        };
+        }.Cols(m_);
 
         public static SampleViewModel ToViewModel(this Sample e_) => e_ == null ? null : new SampleViewModel
         {
             sid = e_.sid, sampleRn = e_.sample_id, patientId = e_.patient_id, patientMrn = e_.patient_mrn, visitId = e_.visit_id,
             visitRn = e_.visit_rn, status = e_.Status, fasting = e_.Fasting, dtOrdered = e_.Dtordered, dtCollected = e_.Dtcollected,
             orderedBy = e_.Orderedby, orderingPhysician = e_.Ordering_provider
-        };
+        }.Cols(e_);
 
         public static Sample ToEntity(this SampleViewModel m_) => new Sample
         {
             sid = m_.sid, sample_id = m_.sampleRn, patient_id = m_.patientId, patient_mrn = m_.patientMrn, visit_id = m_.visitId,
             visit_rn = m_.visitRn, Status = m_.status, Fasting = m_.fasting, Dtordered = m_.dtOrdered, Dtcollected = m_.dtCollected,
             Orderedby = m_.orderedBy, Ordering_provider = m_.orderingPhysician
-        };
+        }.Cols(m_);
 
         public static Order ToEntity(this OrderViewModel m_) => new Order
         {
