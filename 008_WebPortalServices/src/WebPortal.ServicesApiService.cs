@@ -75,6 +75,7 @@ public partial class ApiService
         {
             readMpo.Sample = sample;
             readMpo.Sample.recordstatus = "Existing";
+            readMpo.Visit.Samples.Add(sample);
 
             // The result sets must be read in the same order as the SELECTs. The medication, order
             // and ICD sets are only read when a sample exists; the unread sets are dropped with

@@ -243,6 +243,7 @@ public class WebPortalRecordTests
         Assert.Equal(TestId("GLU"), Assert.Single(read.Sample.Orders).test);
         Assert.Single(read.Sample.Orders[0].OrderIcds);
         Assert.Single(read.Sample.Medications);
+        Assert.Same(read.Sample, read.Visit.Samples.Single());
         Assert.Null((await api.ReadMasterPatient(T, new MasterPatientObject { Patient = new Patient { patient_id = -1 } })).Patient);
 
         var x = (await api.xLab_ReadMasterPatient(T, p.patient_id, v.Idx, s.sid)).Data.MasterPatientObject;
@@ -258,7 +259,7 @@ public class WebPortalRecordTests
         Assert.Equal("POL1", expanded.VisitInsurance.ppolicynumber);
         Assert.Equal(s.sid, expanded.Sample.sid);
         Assert.Single(expanded.SampleMedications);
-        var collapsed = api.CurrentMpColapse(new MasterPatientObject { Patient = read.Patient, Visit = new Visit(), Sample = read.Sample });
+        var collapsed = api.CurrentMpColapse(new MasterPatientObject { Patient = new Patient { Visits = { new Visit() } }, Visit = new Visit(), Sample = read.Sample });
         Assert.Equal(2, collapsed.Visits.Count);
         Assert.Same(read.Sample, collapsed.Visits[0].Samples.Single());
 
@@ -297,6 +298,12 @@ public class WebPortalRecordTests
         moved.Visit.Room = "R7";
         Assert.Empty(await api.SaveChanges(T, moved, lorvolix));
         Assert.Equal("R7", Q<string>("SELECT room FROM visit WHERE idx=@Idx", new { mpo.Visit.Idx }));
+
+        var placed = await Read(pid, mpo.Visit.Idx, sample.sid);
+        placed.Sample.Placer = "PL7"; placed.Sample.Orders[0].priority = "S"; placed.Sample.Medications[0].hrs = 5;
+        Assert.Empty(await api.SaveChanges(T, placed, lorvolix));
+        Assert.Equal("PL7 S 5", Q<string>("SELECT CONCAT_WS(' ', placer, (SELECT priority FROM orders WHERE sample_sid=sid), " +
+            "(SELECT hrs FROM sample_meds m WHERE m.sid=s.sid)) FROM sample s WHERE sid=@sid", new { sample.sid }));
 
         var stale = await Read(pid, mpo.Visit.Idx, sample.sid);
         Exec("UPDATE patient SET lastmodified='2024-02-02 00:00:00' WHERE patient_id=@pid", new { pid });
@@ -486,10 +493,6 @@ public class WebPortalRecordTests
         Assert.Equal((4, "B"), (page.Count, page.Result.Single().patientName[4..5]));
     }
 
-    async Task<MasterPatientObject> Read(int pid, int vidx, int sid)
-    {
-        var r = await api.ReadMasterPatient(T, new MasterPatientObject { Patient = new Patient { patient_id = pid }, Visit = new Visit { Idx = vidx }, Sample = new Sample { sid = sid } });
-        r.Patient.Visits.Clear();
-        return r;
-    }
+    Task<MasterPatientObject> Read(int pid, int vidx, int sid)
+        => api.ReadMasterPatient(T, new MasterPatientObject { Patient = new Patient { patient_id = pid }, Visit = new Visit { Idx = vidx }, Sample = new Sample { sid = sid } });
 }

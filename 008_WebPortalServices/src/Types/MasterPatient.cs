@@ -100,7 +100,8 @@ namespace WebPortal.Types
         private static bool IsValue(Type t) => (Nullable.GetUnderlyingType(t) ?? t) is var u && (u.IsPrimitive || u.IsEnum || u == typeof(string) || u == typeof(decimal) || u == typeof(DateTime));
 
         /// <summary>Collects the differing values of the two record trees, member by member and list element by index;
-        /// a record holding a changed one counts as changed too. A stored (not "New") record the first tree lacks is not compared.</summary>
+        /// a record holding a changed one counts as changed too. A stored (not "New") record the first tree lacks is not compared
+        /// (CurrentMpColapse adds a read visit and sample to the tree a second time).</summary>
         public static bool DiffTo(this object was_, object now_, DiffContextContainer diff_, eDiffMode mode_)
         {
             diff_.Root ??= now_;
