@@ -185,6 +185,11 @@ public class WebPortalRecordTests
         Assert.Equal(2, Assert.Single(read.Orders).OrderIcds.Count);
         Assert.Equal(48, Assert.Single(read.Medications).hrs);
         Assert.False((await api.SampleRead(new FindSampleReq { ClientId = T, Sid = -1 })).Success);
+        read.recordstatus = "Dirty"; read.Placer = "PL2"; // its orders, ICDs and medications were read: not saved again
+        Assert.Empty((await api.InsertOrUpdateSample(T, read)).Data.Values);
+        Assert.Equal(("PL2", 1, 2, 1), Q<(string, int, int, int)>("SELECT placer, (SELECT COUNT(*) FROM orders WHERE sample_sid=@sid), " +
+            "(SELECT COUNT(*) FROM order_icd WHERE sid=@sid), (SELECT COUNT(*) FROM sample_meds WHERE sid=@sid) FROM sample WHERE sid=@sid", new { s.sid }));
+        Assert.NotEmpty((await api.InsertOrUpdateSample(T, new Sample())).Data.Values); // a step that throws is an error
 
         var look = (await api.SamplesLookup(new SamplesLookUpReq { ClientId = T, VisitIdx = v.Idx })).Data;
         Assert.True(look.Found);

@@ -20,7 +20,13 @@ namespace WebPortal.Types
 
     public static class Api
     {
-        public static ApiResponse<T> UnableToFetchData<T>() where T : new() => new ApiResponse<T>(new T()) { Success = false };
+        /// <summary>A failed response; a save's response holds one error, as its callers only check for errors.</summary>
+        public static ApiResponse<T> UnableToFetchData<T>() where T : new()
+        {
+            var data = new T();
+            (data as InsertOrUpdateResp)?.Values.Add(new SaveUpdateError { ErrorCode = (int)GeneralErrorCode.Exception, ErrorText = "Unable to save the data" });
+            return new ApiResponse<T>(data) { Success = false };
+        }
     }
 
     public class PagedResponse<T>
