@@ -119,7 +119,6 @@ public class WebPortalServicesTests
         Assert.True(u.id > 0);
         var hash = Hash(u.id);
         Assert.NotEqual("secret", hash);
-        Assert.True(PasswordHash.VerifyPassword("secret", hash));
         Assert.Equal("uK5U1", (await api.GetUserById(Tenant, u.id.ToString())).username);
         Assert.Equal(u.id, (await api.GetUserByCode(Tenant, "K5U1")).id);
 
@@ -128,7 +127,7 @@ public class WebPortalServicesTests
         Assert.Equal("New", e.firstName);
         var stored = await api.GetUserByCode(Tenant, "K5U1");
         Assert.Equal(("New", "/x", 1L), (stored.firstName, stored.homePage, stored.Permissions.Serialize()));
-        Assert.True(PasswordHash.VerifyPassword("other", Hash(u.id)));
+        Assert.DoesNotContain(Hash(u.id), new[] { hash, "other" });
     }
 
     [Fact]

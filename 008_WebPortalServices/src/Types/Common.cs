@@ -53,7 +53,7 @@ namespace WebPortal.Types
         public const int SaveError = 2;
     }
 
-    public enum GeneralErrorCode { None = 0, Exception = 1 }
+    public enum GeneralErrorCode { Exception = 1 }
 
     public class MessagePostResp
     {
@@ -160,15 +160,6 @@ namespace WebPortal.Types
             var salt = RandomNumberGenerator.GetBytes(16);
             var hash = Rfc2898DeriveBytes.Pbkdf2(password_ ?? string.Empty, salt, 100000, HashAlgorithmName.SHA256, 32);
             return $"100000.{Convert.ToBase64String(salt)}.{Convert.ToBase64String(hash)}";
-        }
-
-        public static bool VerifyPassword(string password_, string stored_)
-        {
-            var parts = stored_?.Split('.');
-            if (parts?.Length != 3) return false;
-            var hash = Rfc2898DeriveBytes.Pbkdf2(password_ ?? string.Empty, Convert.FromBase64String(parts[1]), int.Parse(parts[0]),
-                HashAlgorithmName.SHA256, 32);
-            return CryptographicOperations.FixedTimeEquals(hash, Convert.FromBase64String(parts[2]));
         }
     }
 

@@ -114,7 +114,6 @@ namespace WebPortal.Types
         public string upin { get; set; }
         public string lastName { get; set; }
         public string firstName { get; set; }
-        public string middleName { get; set; }
         public bool enabled { get; set; }
     }
 
@@ -244,7 +243,7 @@ namespace WebPortal.Types
         public static PhysicianViewModel ToViewModel(this PhysicianEntity e_) => e_ == null ? null : new PhysicianViewModel
         {
             id = e_.Physician_id, code = e_.Physician_code, upin = e_.Physician_upin, lastName = e_.Physician_lname,
-            firstName = e_.Physician_fname, middleName = e_.Physician_mname, enabled = e_.Enabled
+            firstName = e_.Physician_fname, enabled = e_.Enabled
         };
 
         public static PhysicianEntity ToEntity(this PhysicianAddModel m_) => new PhysicianEntity
