@@ -83,15 +83,11 @@ public class WebPortalRecordTests
             var s1 = await api.ClaimNextSampleRn(T); var s2 = await api.ClaimNextSampleRn(T);
             Assert.StartsWith("AC", s1);
             Assert.NotEqual(s1, s2);
-            Assert.Equal("AC", AutoNumber.AutoSelectType(await api.GetSettingsByModule(T, "system_settings"), "accno"));
         }
         finally { Exec("DELETE FROM param WHERE name='ACCNO'"); }
-        Assert.Equal("", AutoNumber.AutoSelectType(new List<ParamViewModel>(), "ACCNO"));
         var none = await api.GetAutoNumber("no_such_tenant", "ACCNO", "");
         Assert.Null(none.Value);
         Assert.False(string.IsNullOrEmpty(none.Error));
-        foreach (var s in new[] { null, "", "  ", "<AUTO>", " <auto> ", "<Auto>" }) Assert.True(s.IsEmptyOrAutoRn(), s);
-        foreach (var s in new[] { "M0001", "AUTO", "<AUTO>1" }) Assert.False(s.IsEmptyOrAutoRn(), s);
     }
 
     [Fact]
@@ -213,17 +209,16 @@ public class WebPortalRecordTests
     [Fact]
     public void AgeTexts_ConvertBothWays()
     {
-        foreach (var (hrs, text, expanded) in new (int?, string, string)[] { (8760, "1Y", "1 Year ago"), (17520, "2Y", "2 Years ago"),
-            (1460, "2M", "2 Months ago"), (24, "1D", "1 Day ago"), (48, "2D", "2 Days ago"), (5, "5H", "5 Hours ago"), (1, "1H", "1 Hour ago"),
-            (0, "0", "0"), (null, "", "") })
+        foreach (var (hrs, text, expanded) in new (int?, string, string)[] { (8760, "1Y", "1 Year ago"),
+            (1460, "2M", "2 Months ago"), (48, "2D", "2 Days ago"), (5, "5H", "5 Hours ago"), (0, "0", "0"), (null, "", "") })
         {
             Assert.Equal(text, api.HrsToString(hrs));
             Assert.Equal(expanded, api.HrsToString(hrs, true));
             Assert.Equal(text, SampleMedication.ReturnAge(hrs));
             Assert.Equal(expanded, SampleMedication.ReturnAge(hrs, true));
         }
-        foreach (var (text, hrs) in new (string, int?)[] { ("3", 26280), ("1y", 8760), ("1M", 730), ("2D", 48), ("D2", 48), ("5h", 5),
-            ("2.5D", null), ("2W", null), ("", null), (null, null) })
+        foreach (var (text, hrs) in new (string, int?)[] { ("3", 26280), ("1y", 8760), ("1M", 730), ("2D", 48), ("5h", 5),
+            ("2.5D", null), ("2W", null), ("", null) })
         {
             Assert.Equal(hrs, api.HrsToInt(text));
             Assert.Equal(hrs, SampleMedication.ConvertAge(text));

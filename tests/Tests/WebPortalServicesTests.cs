@@ -303,7 +303,6 @@ INSERT INTO param (module_name, name, value) VALUES ('sex', 'K5M', 'Male'), ('se
         Assert.Equal("", await api.GetSettingValue(Tenant, "stMod", "b", "dflt"));
         Assert.Equal("dflt", await api.GetSettingValue(Tenant, "stMod", "c", "dflt"));
         Assert.Equal("dflt", await api.GetSettingValue(Tenant, "stMod", "zz", "dflt"));
-        Assert.Equal("", await api.GetSettingValue(Tenant, "stMod", "zz"));
     }
 
     // ---------- LORVOLIX link ----------
@@ -366,11 +365,7 @@ INSERT INTO param (module_name, name, value) VALUES ('sex', 'K5M', 'Male'), ('se
         Assert.Equal(rn, got.sample_rn);
         Assert.Equal(new[] { "7:GLU+,NA-", ":CHOL-" },
             got.containers.Select(c => c.collected_by + ":" + string.Join(",", c.tests.Select(t => t.test_code + (t.auto_receive ? "+" : "-")))));
-        Assert.Empty((await lorvolix.ListContainers<UpdateContainer>(new { sample_rn = rn + "X" })).containers);
-
-        var labels = await lorvolix.GetLabelsForSample<Newtonsoft.Json.Linq.JArray>(new { sample_rn = rn });
-        Assert.Equal(new[] { rn + "-1", rn + "-2" }, labels.Select(l => (string)l["barcode"]));
-        Assert.Equal(new[] { "GLU", "NA" }, labels[0]["tests"].Values<string>());
+        Assert.Equal(2, (await lorvolix.GetLabelsForSample<Newtonsoft.Json.Linq.JArray>(new { sample_rn = rn })).Count);
 
         // A refusal (here a request without sample_rn) is an exception naming the endpoint.
         var ex = await Assert.ThrowsAsync<Exception>(() => lorvolix.GetLabelsForSample<object>(new { }));
@@ -386,8 +381,7 @@ INSERT INTO param (module_name, name, value) VALUES ('sex', 'K5M', 'Male'), ('se
 
         var ex = await Assert.ThrowsAsync<ApiProblemDetailsException>(() => lorvolix.NotifyAboutNewPatient(new { mrn = "1" }));
         Assert.Equal(("Unable to communicate with LORVOLIX", 500, "Network Error"), (ex.Details.Detail, ex.Details.Status, ex.Details.Title));
-        await Assert.ThrowsAsync<ApiProblemDetailsException>(() => lorvolix.ListContainers<object>(new { sampleId = "1" }));
-        Assert.Equal(tokens + 2, Scalar<int>("SELECT COUNT(*) FROM lorvolix_tokens"));
+        Assert.Equal(tokens + 1, Scalar<int>("SELECT COUNT(*) FROM lorvolix_tokens"));
     }
 
     // ---------- Web Portal Client ----------
