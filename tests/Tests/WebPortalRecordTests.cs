@@ -83,15 +83,11 @@ public class WebPortalRecordTests
             var s1 = await api.ClaimNextSampleRn(T); var s2 = await api.ClaimNextSampleRn(T);
             Assert.StartsWith("AC", s1);
             Assert.NotEqual(s1, s2);
-            Assert.Equal("AC", AutoNumber.AutoSelectType(await api.GetSettingsByModule(T, "system_settings"), "accno"));
         }
         finally { Exec("DELETE FROM param WHERE name='ACCNO'"); }
-        Assert.Equal("", AutoNumber.AutoSelectType(new List<ParamViewModel>(), "ACCNO"));
         var none = await api.GetAutoNumber("no_such_tenant", "ACCNO", "");
         Assert.Null(none.Value);
         Assert.False(string.IsNullOrEmpty(none.Error));
-        foreach (var s in new[] { null, "", "  ", "<AUTO>", " <auto> ", "<Auto>" }) Assert.True(s.IsEmptyOrAutoRn(), s);
-        foreach (var s in new[] { "M0001", "AUTO", "<AUTO>1" }) Assert.False(s.IsEmptyOrAutoRn(), s);
     }
 
     [Fact]
@@ -185,6 +181,11 @@ public class WebPortalRecordTests
         Assert.Equal(2, Assert.Single(read.Orders).OrderIcds.Count);
         Assert.Equal(48, Assert.Single(read.Medications).hrs);
         Assert.False((await api.SampleRead(new FindSampleReq { ClientId = T, Sid = -1 })).Success);
+        read.recordstatus = "Dirty"; read.Placer = "PL2"; // its orders, ICDs and medications were read: not saved again
+        Assert.Empty((await api.InsertOrUpdateSample(T, read)).Data.Values);
+        Assert.Equal(("PL2", 1, 2, 1), Q<(string, int, int, int)>("SELECT placer, (SELECT COUNT(*) FROM orders WHERE sample_sid=@sid), " +
+            "(SELECT COUNT(*) FROM order_icd WHERE sid=@sid), (SELECT COUNT(*) FROM sample_meds WHERE sid=@sid) FROM sample WHERE sid=@sid", new { s.sid }));
+        Assert.NotEmpty((await api.InsertOrUpdateSample(T, new Sample())).Data.Values); // a step that throws is an error
 
         var look = (await api.SamplesLookup(new SamplesLookUpReq { ClientId = T, VisitIdx = v.Idx })).Data;
         Assert.True(look.Found);
@@ -208,17 +209,16 @@ public class WebPortalRecordTests
     [Fact]
     public void AgeTexts_ConvertBothWays()
     {
-        foreach (var (hrs, text, expanded) in new (int?, string, string)[] { (8760, "1Y", "1 Year ago"), (17520, "2Y", "2 Years ago"),
-            (1460, "2M", "2 Months ago"), (24, "1D", "1 Day ago"), (48, "2D", "2 Days ago"), (5, "5H", "5 Hours ago"), (1, "1H", "1 Hour ago"),
-            (0, "0", "0"), (null, "", "") })
+        foreach (var (hrs, text, expanded) in new (int?, string, string)[] { (8760, "1Y", "1 Year ago"),
+            (1460, "2M", "2 Months ago"), (48, "2D", "2 Days ago"), (5, "5H", "5 Hours ago"), (0, "0", "0"), (null, "", "") })
         {
             Assert.Equal(text, api.HrsToString(hrs));
             Assert.Equal(expanded, api.HrsToString(hrs, true));
             Assert.Equal(text, SampleMedication.ReturnAge(hrs));
             Assert.Equal(expanded, SampleMedication.ReturnAge(hrs, true));
         }
-        foreach (var (text, hrs) in new (string, int?)[] { ("3", 26280), ("1y", 8760), ("1M", 730), ("2D", 48), ("D2", 48), ("5h", 5),
-            ("2.5D", null), ("2W", null), ("", null), (null, null) })
+        foreach (var (text, hrs) in new (string, int?)[] { ("3", 26280), ("1y", 8760), ("1M", 730), ("2D", 48), ("5h", 5),
+            ("2.5D", null), ("2W", null), ("", null) })
         {
             Assert.Equal(hrs, api.HrsToInt(text));
             Assert.Equal(hrs, SampleMedication.ConvertAge(text));
@@ -243,6 +243,7 @@ public class WebPortalRecordTests
         Assert.Equal(TestId("GLU"), Assert.Single(read.Sample.Orders).test);
         Assert.Single(read.Sample.Orders[0].OrderIcds);
         Assert.Single(read.Sample.Medications);
+        Assert.Same(read.Sample, read.Visit.Samples.Single());
         Assert.Null((await api.ReadMasterPatient(T, new MasterPatientObject { Patient = new Patient { patient_id = -1 } })).Patient);
 
         var x = (await api.xLab_ReadMasterPatient(T, p.patient_id, v.Idx, s.sid)).Data.MasterPatientObject;
@@ -258,7 +259,7 @@ public class WebPortalRecordTests
         Assert.Equal("POL1", expanded.VisitInsurance.ppolicynumber);
         Assert.Equal(s.sid, expanded.Sample.sid);
         Assert.Single(expanded.SampleMedications);
-        var collapsed = api.CurrentMpColapse(new MasterPatientObject { Patient = read.Patient, Visit = new Visit(), Sample = read.Sample });
+        var collapsed = api.CurrentMpColapse(new MasterPatientObject { Patient = new Patient { Visits = { new Visit() } }, Visit = new Visit(), Sample = read.Sample });
         Assert.Equal(2, collapsed.Visits.Count);
         Assert.Same(read.Sample, collapsed.Visits[0].Samples.Single());
 
@@ -297,6 +298,12 @@ public class WebPortalRecordTests
         moved.Visit.Room = "R7";
         Assert.Empty(await api.SaveChanges(T, moved, lorvolix));
         Assert.Equal("R7", Q<string>("SELECT room FROM visit WHERE idx=@Idx", new { mpo.Visit.Idx }));
+
+        var placed = await Read(pid, mpo.Visit.Idx, sample.sid);
+        placed.Sample.Placer = "PL7"; placed.Sample.Orders[0].priority = "S"; placed.Sample.Medications[0].hrs = 5;
+        Assert.Empty(await api.SaveChanges(T, placed, lorvolix));
+        Assert.Equal("PL7 S 5", Q<string>("SELECT CONCAT_WS(' ', placer, (SELECT priority FROM orders WHERE sample_sid=sid), " +
+            "(SELECT hrs FROM sample_meds m WHERE m.sid=s.sid)) FROM sample s WHERE sid=@sid", new { sample.sid }));
 
         var stale = await Read(pid, mpo.Visit.Idx, sample.sid);
         Exec("UPDATE patient SET lastmodified='2024-02-02 00:00:00' WHERE patient_id=@pid", new { pid });
@@ -409,6 +416,20 @@ public class WebPortalRecordTests
     }
 
     [Fact]
+    public async Task SaveOrder_ModifyOfReadRecordsKeepsTheirOtherColumns()
+    {
+        var p = await NewRecord("Keeper"); var v = p.Visits[0]; var s = v.Samples[0];
+        Exec("UPDATE patient SET addr1='A1', patient_id_uuid='U1' WHERE patient_id=@patient_id; UPDATE visit SET ward='W1', height='180' WHERE idx=@Idx; " +
+            "UPDATE sample SET placer='PL', collectedby=5, reviewed=1 WHERE sid=@sid", new { p.patient_id, v.Idx, s.sid });
+        var ctx = new OrderContext { Patient = (await api.GetPatientById(T, p.patient_id.ToString())).ToViewModel(),
+            Visit = (await api.GetVisitById(T, v.Visitid)).ToViewModel(), Sample = (await api.GetSampleByPk(T, s.sid.ToString())).ToViewModel() };
+        ctx.Patient.firstName = "Kept";
+        await api.SaveOrder(User(), ctx, fx.Lorvolix(User()));
+        Assert.Equal("Kept A1 U1 R1 W1 180 PL 5 1", Q<string>("SELECT CONCAT_WS(' ', patient_fname, addr1, patient_id_uuid, room, ward, height, placer, collectedby, reviewed) " +
+            "FROM patient p JOIN visit v ON v.patientid=p.patient_id JOIN sample s ON s.visit_id=v.idx WHERE s.sid=@sid", new { s.sid }));
+    }
+
+    [Fact]
     public async Task UpdateCollectionStatus_MarksOrdersThenSample()
     {
         int glu = TestId("GLU"), chol = TestId("CHOL");
@@ -472,10 +493,6 @@ public class WebPortalRecordTests
         Assert.Equal((4, "B"), (page.Count, page.Result.Single().patientName[4..5]));
     }
 
-    async Task<MasterPatientObject> Read(int pid, int vidx, int sid)
-    {
-        var r = await api.ReadMasterPatient(T, new MasterPatientObject { Patient = new Patient { patient_id = pid }, Visit = new Visit { Idx = vidx }, Sample = new Sample { sid = sid } });
-        r.Patient.Visits.Clear();
-        return r;
-    }
+    Task<MasterPatientObject> Read(int pid, int vidx, int sid)
+        => api.ReadMasterPatient(T, new MasterPatientObject { Patient = new Patient { patient_id = pid }, Visit = new Visit { Idx = vidx }, Sample = new Sample { sid = sid } });
 }

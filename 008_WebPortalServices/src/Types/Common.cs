@@ -20,7 +20,13 @@ namespace WebPortal.Types
 
     public static class Api
     {
-        public static ApiResponse<T> UnableToFetchData<T>() where T : new() => new ApiResponse<T>(new T()) { Success = false };
+        /// <summary>A failed response; a save's response holds one error, as its callers only check for errors.</summary>
+        public static ApiResponse<T> UnableToFetchData<T>() where T : new()
+        {
+            var data = new T();
+            (data as InsertOrUpdateResp)?.Values.Add(new SaveUpdateError { ErrorCode = (int)GeneralErrorCode.Exception, ErrorText = "Unable to save the data" });
+            return new ApiResponse<T>(data) { Success = false };
+        }
     }
 
     public class PagedResponse<T>
@@ -47,7 +53,7 @@ namespace WebPortal.Types
         public const int SaveError = 2;
     }
 
-    public enum GeneralErrorCode { None = 0, Exception = 1 }
+    public enum GeneralErrorCode { Exception = 1 }
 
     public class MessagePostResp
     {
@@ -154,15 +160,6 @@ namespace WebPortal.Types
             var salt = RandomNumberGenerator.GetBytes(16);
             var hash = Rfc2898DeriveBytes.Pbkdf2(password_ ?? string.Empty, salt, 100000, HashAlgorithmName.SHA256, 32);
             return $"100000.{Convert.ToBase64String(salt)}.{Convert.ToBase64String(hash)}";
-        }
-
-        public static bool VerifyPassword(string password_, string stored_)
-        {
-            var parts = stored_?.Split('.');
-            if (parts?.Length != 3) return false;
-            var hash = Rfc2898DeriveBytes.Pbkdf2(password_ ?? string.Empty, Convert.FromBase64String(parts[1]), int.Parse(parts[0]),
-                HashAlgorithmName.SHA256, 32);
-            return CryptographicOperations.FixedTimeEquals(hash, Convert.FromBase64String(parts[2]));
         }
     }
 
