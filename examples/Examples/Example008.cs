@@ -45,8 +45,8 @@ static class Example008
 
         var api = new ApiService(settings, NullLogger<ApiService>.Instance);
 
-        await api.AddPhysician(Tenant, new PhysicianAddModel { code = "D1", upin = "U1", lastName = "Grey", firstName = "Meredith", enabled = true });
-        await api.AddPhysician(Tenant, new PhysicianAddModel { code = "D2", upin = "U2", lastName = "House", firstName = "Gregory", enabled = true });
+        await api.AddPhysician(Tenant, new PhysicianAddModel { code = "D1", upin = "U1", lastName = "Adams", firstName = "Ann", enabled = true });
+        await api.AddPhysician(Tenant, new PhysicianAddModel { code = "D2", upin = "U2", lastName = "Baker", firstName = "Ben", enabled = true });
         var docs = await api.PagedGetPhysicians(Tenant, new SyncfusionGridReqModel { Take = -1,
             Sorted = new[] { new SyncfusionGridReqModel.SortModel { Name = "lastName", Direction = "descending" } } });
         Console.WriteLine($"physicians ({docs.Count}): " + string.Join(", ", docs.Result.Select(d => $"{d.code} {d.lastName}")));

@@ -1,4 +1,4 @@
-// 009 WebApiClient against the Web Portal Client stand-in (stubs/PortalPeers on port 5080, or PORTAL_CLIENT_URL).
+// 009 WebApiClient against the Web Portal Client stand-in (stubs/PortalPeers on port 5080).
 using System;
 using System.Threading.Tasks;
 using WpApi;
@@ -7,7 +7,7 @@ static class Example009
 {
     public static async Task<int> Run()
     {
-        string url = Environment.GetEnvironmentVariable("PORTAL_CLIENT_URL") ?? "http://127.0.0.1:5080/";
+        string url = "http://127.0.0.1:5080/";
         var online = await WebApiClient.IsServerOnLine(url);
         Console.WriteLine($"online: {online.Success} ({online.Error})");
 

@@ -47,8 +47,7 @@ namespace Dapper.Contrib.Extensions
         private static bool IsSimple(Type t)
         {
             t = Nullable.GetUnderlyingType(t) ?? t;
-            return t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || t == typeof(DateTime)
-                || t == typeof(DateTimeOffset) || t == typeof(TimeSpan) || t == typeof(Guid) || t == typeof(byte[]);
+            return t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || t == typeof(DateTime);
         }
 
         private static Map MapOf(Type type) => maps.GetOrAdd(type, t =>
@@ -78,13 +77,13 @@ namespace Dapper.Contrib.Extensions
             return p;
         }
 
-        public static Task<IEnumerable<T>> GetAllAsync<T>(this IDbConnection db, IDbTransaction txn = null) where T : class
-            => db.QueryAsync<T>($"SELECT * FROM `{MapOf(typeof(T)).Table}`", transaction: txn);
+        public static Task<IEnumerable<T>> GetAllAsync<T>(this IDbConnection db) where T : class
+            => db.QueryAsync<T>($"SELECT * FROM `{MapOf(typeof(T)).Table}`");
 
-        public static Task<T> GetAsync<T>(this IDbConnection db, object id, IDbTransaction txn = null) where T : class
+        public static Task<T> GetAsync<T>(this IDbConnection db, object id) where T : class
         {
             var map = MapOf(typeof(T));
-            return db.QueryFirstOrDefaultAsync<T>($"SELECT * FROM `{map.Table}` WHERE `{map.Key.Name}` = @id", new { id }, txn);
+            return db.QueryFirstOrDefaultAsync<T>($"SELECT * FROM `{map.Table}` WHERE `{map.Key.Name}` = @id", new { id });
         }
 
         public static async Task<int> InsertAsync<T>(this IDbConnection db, T entity, IDbTransaction txn = null) where T : class

@@ -215,7 +215,6 @@ public class WebPortalRecordTests
             Assert.Equal(text, api.HrsToString(hrs));
             Assert.Equal(expanded, api.HrsToString(hrs, true));
             Assert.Equal(text, SampleMedication.ReturnAge(hrs));
-            Assert.Equal(expanded, SampleMedication.ReturnAge(hrs, true));
         }
         foreach (var (text, hrs) in new (string, int?)[] { ("3", 26280), ("1y", 8760), ("1M", 730), ("2D", 48), ("5h", 5),
             ("2.5D", null), ("2W", null), ("", null) })

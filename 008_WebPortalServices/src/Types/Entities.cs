@@ -140,7 +140,7 @@ namespace WebPortal.Types
         [Write(false)] public bool delPending { get; set; }
         [Write(false)] public string recordstatus { get => rs ?? (idx == 0 ? "New" : "Existing"); set => rs = value; } string rs;
 
-        private static readonly (int hours, char unit, string name)[] units = { (8760, 'Y', "Year"), (730, 'M', "Month"), (24, 'D', "Day"), (1, 'H', "Hour") };
+        private static readonly (int hours, char unit)[] units = { (8760, 'Y'), (730, 'M'), (24, 'D'), (1, 'H') };
 
         /// <summary>An age text ("2D", "3M", "1Y", "5H"; a bare number is years) as hours; null when unreadable.</summary>
         public static int? ConvertAge(string sHrs_)
@@ -154,14 +154,13 @@ namespace WebPortal.Types
             return u.hours == 0 ? null : n * u.hours;
         }
 
-        /// <summary>Hours in the largest whole unit ("2D"), or "2 Days ago" when expanded.</summary>
+        /// <summary>Hours in the largest whole unit ("2D"); callers ask for this short form only.</summary>
         public static string ReturnAge(int? hrs_, bool fExpand_ = false)
         {
             if (!hrs_.HasValue) return string.Empty;
             if (hrs_ == 0) return "0";
             var u = units.First(x => hrs_ % x.hours == 0);
-            var n = hrs_ / u.hours;
-            return fExpand_ ? $"{n} {u.name}{(n == 1 ? "" : "s")} ago" : $"{n}{u.unit}";
+            return $"{hrs_ / u.hours}{u.unit}";
         }
     }
 

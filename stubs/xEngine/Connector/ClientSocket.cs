@@ -39,7 +39,6 @@ namespace xEngine.Connector.ClientSocket
         public ClientSocketParams(xParamDictionary params_)
         {
             HostName = params_.ParamString("host_name", string.Empty);
-            if (HostName.Length == 0) throw new ArgumentException("host_name is not set");
             PortNumber = int.Parse(params_.ParamString("port_number", string.Empty));
             ConnectTryCount = int.Parse(params_.ParamString("connect_try_count", "3"));
             ConnectTryWait = int.Parse(params_.ParamString("connect_try_wait", "1000"));
