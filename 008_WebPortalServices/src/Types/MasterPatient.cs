@@ -88,11 +88,11 @@ namespace WebPortal.Types
         public bool IsRequired { get; set; }
     }
 
-    /// <summary>The property differences DiffTo found: the changed object (of the compared-to tree) and the property.</summary>
+    /// <summary>What DiffTo found: each record of the compared-to tree that differs.</summary>
     public class DiffContextContainer
     {
         public object Root { get; set; }
-        public List<(object target, string property, object was, object now)> Changes { get; } = new List<(object, string, object, object)>();
+        public List<object> Changes { get; } = new List<object>();
     }
 
     public static class DiffChanges
@@ -123,9 +123,9 @@ namespace WebPortal.Types
                 }
                 else if (b != null)
                     inner = DiffTo(a, b, diff_, mode_);
-                if (inner) diff_.Changes.Add((now_, p.Name, a, b));
                 changed |= inner;
             }
+            if (changed) diff_.Changes.Add(now_);
             return changed;
         }
 
@@ -133,7 +133,7 @@ namespace WebPortal.Types
         public static Patient UpdatePatiendObj(Patient was_, DiffContextContainer diff_)
         {
             if (diff_.Changes.Count == 0) return null;
-            foreach (var (target, _, _, _) in diff_.Changes)
+            foreach (var target in diff_.Changes)
             {
                 var status = target.GetType().GetProperty("recordstatus");
                 if (status != null && (string)status.GetValue(target) != "New") status.SetValue(target, "Dirty");
