@@ -59,6 +59,7 @@ namespace ManagerTextStyle
         public void rtbAdd(RichTextBox rtb, string text_, TextStyle style, bool newline=true)
         {
 
+            rtb.Select(rtb.TextLength, 0);
             Apply(rtb, Default);
             Apply(rtb, style);
             

@@ -139,11 +139,11 @@ namespace WebPortal.Services
             UserAddModel newUser = new UserAddModel()
             {
                 enabled     = true,
-                code        = tempuser.ucode,
+                code        = UserCode_,
                 lastName    = tempuser.ULname,
                 firstName   = tempuser.UFname,
                 username    = tempuser.ULogin,
-                password    = PasswordHash.HashPassword(tempuser.UPassword),
+                password    = tempuser.UPassword,
                 homePage    = "/portal/inbox"
             };
                 newUser.acl             = WebPortalUser.eACL.Admin_Api_Users_Master_Getter;
@@ -188,7 +188,7 @@ namespace WebPortal.Services
                     dbPassword = "#" + tempuser.doc_code + "#";
                 }
 
-                newUser.password = PasswordHash.HashPassword(dbPassword);
+                newUser.password = dbPassword;
                 newUser.acl = WebPortalUser.eACL.Admin_Api_Users_Master_Getter;
 
                 user                    = await AddUser(clientId, newUser);
@@ -357,7 +357,7 @@ namespace WebPortal.Services
 
                     if(orderObj.OrderIcds.Find((i) => {return i.icd_code == icd.x_icd; }) == null)
                     {
-                        orderObj.OrderIcds.Add(new OrderIcd() {icd_idx = x.Idx});
+                        orderObj.OrderIcds.Add(new OrderIcd() {icd_idx = x.Idx, icd_code = x.Code});
                     }
                 }
             }

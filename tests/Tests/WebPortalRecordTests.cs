@@ -151,7 +151,8 @@ public class WebPortalRecordTests
             Sorted = new[] { new Sort { Name = "admitted", Direction = "descending" } } });
         Assert.Equal(new[] { "V-B", v.Visitid }, sorted.Result.Select(r => r.visitId).ToArray());
         var withIns = await api.PagedGetVisitWithInsuranceByPk(T, v.Idx.ToString());
-        Assert.Equal(v.Visitid, Assert.Single(withIns.Result).visitId);
+        var read = Assert.Single(withIns.Result);
+        Assert.Equal((v.Visitid, "P-2", "G"), (read.visitId, read.VisitInsurance.primaryPolicy, read.VisitInsurance.primaryGroup));
         Assert.Single((await api.PagedGetVisitWithInsuranceByPk(T, v2.Idx.ToString())).Result); // a new visit gets its (new) insurance record
     }
 

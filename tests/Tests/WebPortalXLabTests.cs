@@ -1,4 +1,7 @@
+using System;
 using System.Linq;
+using System.Security.Claims;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Dapper;
 using MySqlConnector;
@@ -73,12 +76,21 @@ INSERT IGNORE INTO relationship VALUES (7001,'SELF','Self'),(7002,'SPOUSE','Spou
     static MySqlConnection Ten() => WebPortalFixture.Open(WebPortalFixture.TenantDb);
     static T1 One<T1>(MySqlConnection cn, string sql) { using (cn) return cn.QueryFirstOrDefault<T1>(sql); }
 
-    // New tenant patient from the LIS patient X7M1, stored.
+    // New tenant patient from the LIS patient X7M1, saved as the portal saves it.
     async Task<MasterPatientObject> CreateAndStore()
     {
         var mpo = await f.Api.xLab_CreateNewWpPatient(Client, await f.Api.xLab_ReadMasterPatient(Key1));
-        Assert.Empty((await f.Api.InsertOrUpdatePatient(T, mpo)).Data.Values);
+        var user = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("client_id", T) }, "test"));
+        Assert.Empty(await f.Api.SaveChanges(T, mpo, f.Lorvolix(user)));
         return mpo;
+    }
+
+    // Whether a stored "iterations.salt.hash" is the PBKDF2 hash of password_.
+    static bool Verifies(string stored_, string password_)
+    {
+        var p = stored_.Split('.');
+        var hash = Rfc2898DeriveBytes.Pbkdf2(password_, Convert.FromBase64String(p[1]), int.Parse(p[0]), HashAlgorithmName.SHA256, 32);
+        return Convert.ToBase64String(hash) == p[2];
     }
 
     [Fact]
@@ -111,8 +123,10 @@ INSERT IGNORE INTO relationship VALUES (7001,'SELF','Self'),(7002,'SPOUSE','Spou
     }
 
     [Fact]
-    public async Task CreateNewWpPatient_MapsTheLisPatientAndInsertOrUpdatePatientStoresIt()
+    public async Task CreateNewWpPatient_MapsTheLisPatientAndSaveChangesStoresIt()
     {
+        // The LIS collector's code carries the tenant id as a prefix, which the mapping strips.
+        using (var cn = Lab()) cn.Execute("UPDATE users SET ucode = 'acmeX7COL' WHERE UID = 1");
         var mpo = await CreateAndStore();
         using var db = Ten();
         int Id(string sql) => db.QueryFirst<int>(sql);
@@ -124,6 +138,9 @@ INSERT IGNORE INTO relationship VALUES (7001,'SELF','Self'),(7002,'SPOUSE','Spou
             db.Query<string>("SELECT CONCAT(physician_code,':',physician_fname,' ',physician_lname) FROM physicians WHERE physician_code LIKE 'X7%' ORDER BY 1"));
         Assert.Equal(new[] { "X7COL:Ann Collins", "X7DR1:Greg House", "X7DR2:James Wilson", "X7ORD:Bob Orders" },
             db.Query<string>("SELECT CONCAT(user_code,':',user_fname,' ',user_lname) FROM `user` WHERE user_code LIKE 'X7%' ORDER BY 1"));
+        // Their passwords (a physician without one gets #code#) are stored hashed once.
+        Assert.All(new[] { ("X7COL", "pa"), ("X7ORD", "pb"), ("X7DR1", "pw1"), ("X7DR2", "#X7DR2#") }, u =>
+            Assert.True(Verifies(db.QueryFirst<string>("SELECT password FROM `user` WHERE user_code = @code", new { code = u.Item1 }), u.Item2), u.Item1));
         var v = db.QueryFirst("SELECT * FROM visit WHERE visitid = 'X7V1'");
         Assert.Equal(((int)pt.patient_id, "72.5", "180", "12"), ((int)v.patientid, (string)v.height, (string)v.weight, (string)v.room));
         Assert.Equal(Id("SELECT idx FROM billingtype WHERE code = 'X7IN' AND `desc` = 'Insurance'"), (int)v.billingcode);
@@ -135,6 +152,8 @@ INSERT IGNORE INTO relationship VALUES (7001,'SELF','Self'),(7002,'SPOUSE','Spou
         Assert.Equal(((int)v.idx, Id("SELECT physician_id FROM physicians WHERE physician_code = 'X7DR2'")), ((int)s.visit_id, (int)s.ordering_provider));
         Assert.Equal((Id("SELECT user_id FROM `user` WHERE user_code = 'X7ORD'"), Id("SELECT user_id FROM `user` WHERE user_code = 'X7COL'")),
             ((int)s.orderedby, (int)s.collectedby));
+        Assert.Equal(new[] { (int)s.collectedby, (int)s.collectedby },
+            db.Query<int>("SELECT collector_identifier FROM orders WHERE sample_sid = @sid", new { s.sid }));
         Assert.Equal(new[] { "X7Aspirin:24", "X7Warfarin:48" },
             db.Query<string>("SELECT CONCAT(m.name,':',sm.hrs) FROM sample_meds sm JOIN medications m ON m.idx = sm.med_idx WHERE sm.sid = @sid ORDER BY 1", new { s.sid }));
         // Tests and ICDs were added to the tenant's catalogs from the LIS (container, xoets settings).

@@ -40,6 +40,7 @@ namespace WebPortal.Types
         // The row's other columns, under the entity's names (patient id and MRN come from the patient).
         public DateTime? dt_visit { get; set; } public string Height { get; set; } public string HeightUnits { get; set; } public string Weight { get; set; }
         public string WeightUnits { get; set; } public string Room { get; set; } public string Ward { get; set; } public DateTime? lastmodified { get; set; }
+        public VisitInsuranceViewModel VisitInsurance { get; set; }
     }
 
     public class VisitInsuranceViewModel
@@ -205,7 +206,8 @@ namespace WebPortal.Types
 
         public static VisitViewModel ToViewModel(this Visit e_) => e_ == null ? null : new VisitViewModel
         {
-            id = e_.Idx, visitId = e_.Visitid, admitted = e_.Admitdatetime, billingCode = e_.BillingCode
+            id = e_.Idx, visitId = e_.Visitid, admitted = e_.Admitdatetime, billingCode = e_.BillingCode,
+            VisitInsurance = e_.VisitInsurance.ToViewModel()
         }.Cols(e_);
 
         public static Visit ToEntity(this VisitViewModel m_, PatientViewModel patient_) => new Visit
@@ -219,6 +221,12 @@ namespace WebPortal.Types
             idx = m_.id, visit = m_.visit, pinsid = m_.primaryInsurance, ppolicynumber = m_.primaryPolicy, pgroupnumber = m_.primaryGroup,
             sinsid = m_.secondaryInsurance, spolicynumber = m_.secondaryPolicy, sgroupnumber = m_.secondaryGroup
         }.Cols(m_);
+
+        public static VisitInsuranceViewModel ToViewModel(this VisitInsurance e_) => e_ == null ? null : new VisitInsuranceViewModel
+        {
+            id = e_.idx, visit = e_.visit, primaryInsurance = e_.pinsid, primaryPolicy = e_.ppolicynumber, primaryGroup = e_.pgroupnumber,
+            secondaryInsurance = e_.sinsid, secondaryPolicy = e_.spolicynumber, secondaryGroup = e_.sgroupnumber
+        }.Cols(e_);
 
         public static SampleViewModel ToViewModel(this Sample e_) => e_ == null ? null : new SampleViewModel
         {
