@@ -26,8 +26,16 @@ namespace WebPortal.Services
             var (clientDb, clientTxn) = await apidb.ClientTransaction(user_.GetClientId(), token);
             try
             {
-                var sob = new SaveOperationBundle { ClientId = user_.GetClientId(), Model = model_, ClientDb = clientDb,
-                    ClientTxn = clientTxn, Token = token, Lorvolix = lorvolix_, User = user_ };
+                var sob = new SaveOperationBundle
+                {
+                    ClientId = user_.GetClientId(),
+                    Model = model_,
+                    ClientDb = clientDb,
+                    ClientTxn = clientTxn,
+                    Token = token,
+                    Lorvolix = lorvolix_,
+                    User = user_
+                };
 
                 await (model_.Patient.id <= 0 ? TryAddPatient(sob) : TryModifyPatient(sob));
             }

@@ -11,7 +11,9 @@ using WebPortal.Types;
 
 namespace WebPortal.Services
 {
-    /// <summary>The databases named by the ApiDb section of the web service's appsettings.json.</summary>
+    /// <summary>
+    /// The databases named by the ApiDb section of the web service's appsettings.json.
+    /// </summary>
     public class ApiDb
     {
         private readonly JToken settings;
@@ -81,7 +83,9 @@ namespace WebPortal.Services
         private readonly ApiDb apidb;
         private readonly ILogger log;
 
-        /// <summary>Reads the ApiDb section of the web service's appsettings.json.</summary>
+        /// <summary>
+        /// Reads the ApiDb section of the web service's appsettings.json.
+        /// </summary>
         public ApiService(string appSettingsPath_, ILogger<ApiService> log_)
         {
             apidb = new ApiDb(JObject.Parse(File.ReadAllText(appSettingsPath_))["ApiDb"]);
@@ -95,7 +99,9 @@ ON DUPLICATE KEY UPDATE `value` = LAST_INSERT_ID(`value` + 1); SELECT LAST_INSER
         private static string Claim(MySqlConnection db_, string name_, string prefix_ = "")
         {
             using (db_)
+            {
                 return prefix_ + db_.ExecuteScalar<long>(ClaimSql, new { name = name_ }).ToString("D8");
+            }
         }
 
         public string ClaimNextMrn() => Claim(apidb.Portal, "MRN");
@@ -108,7 +114,10 @@ ON DUPLICATE KEY UPDATE `value` = LAST_INSERT_ID(`value` + 1); SELECT LAST_INSER
             return (await GetAutoNumber(clientId_, "ACCNO", AutoNumber.AutoSelectType(settings, "ACCNO"))).Value;
         }
 
-        /// <summary>The next number of the tenant's counter key_, after the prefix selection_; Error tells why none was given.</summary>
+        /// <summary>
+        /// The next number of the tenant's counter key_, after the prefix selection_; Error tells why
+        /// none was given.
+        /// </summary>
         public async Task<AutoNumberResp> GetAutoNumber(string clientId_, string key_, string selection_)
         {
             try
@@ -124,14 +133,20 @@ ON DUPLICATE KEY UPDATE `value` = LAST_INSERT_ID(`value` + 1); SELECT LAST_INSER
         public async Task<List<BillingType>> GetBillingTypes(string clientId_)
         {
             using (var clientDb = apidb.Client(clientId_))
+            {
                 return (await clientDb.GetAllAsync<BillingType>()).ToList();
+            }
         }
 
-        /// <summary>Stores the billing type and sets its new idx on it.</summary>
+        /// <summary>
+        /// Stores the billing type and sets its new idx on it.
+        /// </summary>
         public async Task InsertBillingType(string clientId_, BillingType billingType_)
         {
             using (var clientDb = apidb.Client(clientId_))
+            {
                 await clientDb.InsertAsync(billingType_);
+            }
         }
     }
 }

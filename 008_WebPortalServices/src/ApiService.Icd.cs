@@ -10,7 +10,6 @@ using Microsoft.Extensions.Logging;
 using MySqlConnector;
 using WebPortal.Types;
 
-
 namespace WebPortal.Services
 {
     public partial class ApiService

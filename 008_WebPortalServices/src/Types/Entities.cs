@@ -33,7 +33,8 @@ namespace WebPortal.Types
         public string Island { get; set; }
         public DateTime? lastmodified { get; set; }
         [Write(false)] public string RealName => $"{Patient_lname}, {Patient_fname}";
-        [Write(false)] public string recordstatus { get => rs ?? (patient_id == 0 ? "New" : "Existing"); set => rs = value; } string rs;
+        [Write(false)] public string recordstatus { get => rs ?? (patient_id == 0 ? "New" : "Existing"); set => rs = value; }
+        string rs;
         public List<Visit> Visits { get; set; } = new List<Visit>();
     }
 
@@ -56,7 +57,8 @@ namespace WebPortal.Types
         public string Room { get; set; }
         public string Ward { get; set; }
         public DateTime? lastmodified { get; set; }
-        [Write(false)] public string recordstatus { get => rs ?? (Idx == 0 ? "New" : "Existing"); set => rs = value; } string rs;
+        [Write(false)] public string recordstatus { get => rs ?? (Idx == 0 ? "New" : "Existing"); set => rs = value; }
+        string rs;
         public VisitInsurance VisitInsurance { get; set; } = new VisitInsurance();
         public List<Sample> Samples { get; set; } = new List<Sample>();
     }
@@ -94,7 +96,8 @@ namespace WebPortal.Types
         public string grelationship { get; set; }
         public bool? workmanscomp { get; set; }
         public DateTime? lastmodified { get; set; }
-        [Write(false)] public string recordstatus { get => rs ?? (idx == 0 ? "New" : "Existing"); set => rs = value; } string rs;
+        [Write(false)] public string recordstatus { get => rs ?? (idx == 0 ? "New" : "Existing"); set => rs = value; }
+        string rs;
     }
 
     [Table("sample")]
@@ -123,7 +126,8 @@ namespace WebPortal.Types
         public DateTime? dt_reviewed { get; set; }
         public DateTime? dt_reported { get; set; }
         public DateTime? lastmodified { get; set; }
-        [Write(false)] public string recordstatus { get => rs ?? (sid == 0 ? "New" : "Existing"); set => rs = value; } string rs;
+        [Write(false)] public string recordstatus { get => rs ?? (sid == 0 ? "New" : "Existing"); set => rs = value; }
+        string rs;
         public List<SampleMedication> Medications { get; set; } = new List<SampleMedication>();
         public List<Order> Orders { get; set; } = new List<Order>();
     }
@@ -138,7 +142,8 @@ namespace WebPortal.Types
         [Write(false)] public string name { get; set; }
         [Write(false)] public string sHrs { get; set; }
         [Write(false)] public bool delPending { get; set; }
-        [Write(false)] public string recordstatus { get => rs ?? (idx == 0 ? "New" : "Existing"); set => rs = value; } string rs;
+        [Write(false)] public string recordstatus { get => rs ?? (idx == 0 ? "New" : "Existing"); set => rs = value; }
+        string rs;
 
         private static readonly (int hours, char unit)[] units = { (8760, 'Y'), (730, 'M'), (24, 'D'), (1, 'H') };
 
@@ -180,7 +185,8 @@ namespace WebPortal.Types
         public DateTime? collected_timestamp { get; set; }
         public DateTime? received_timestamp { get; set; }
         [Write(false)] public string TestCode { get; set; }
-        [Write(false)] public string recordstatus { get => rs ?? (order_id == 0 ? "New" : "Existing"); set => rs = value; } string rs;
+        [Write(false)] public string recordstatus { get => rs ?? (order_id == 0 ? "New" : "Existing"); set => rs = value; }
+        string rs;
         public List<OrderIcd> OrderIcds { get; set; } = new List<OrderIcd>();
     }
 
@@ -192,7 +198,8 @@ namespace WebPortal.Types
         public int sid { get; set; }
         public int icd_idx { get; set; }
         [Write(false)] public string icd_code { get; set; }
-        [Write(false)] public string recordstatus { get => rs ?? (idx == 0 ? "New" : "Existing"); set => rs = value; } string rs;
+        [Write(false)] public string recordstatus { get => rs ?? (idx == 0 ? "New" : "Existing"); set => rs = value; }
+        string rs;
     }
 
     [Table("medications")]

@@ -97,15 +97,20 @@ namespace WebPortal.Types
 
     public static class DiffChanges
     {
-        private static bool IsValue(Type t) => (Nullable.GetUnderlyingType(t) ?? t) is var u && (u.IsPrimitive || u.IsEnum || u == typeof(string) || u == typeof(decimal) || u == typeof(DateTime));
+        private static bool IsValue(Type t) => (Nullable.GetUnderlyingType(t) ?? t) is var u
+            && (u.IsPrimitive || u.IsEnum || u == typeof(string) || u == typeof(decimal) || u == typeof(DateTime));
 
-        /// <summary>Collects the differing values of the two record trees, member by member and list element by index;
-        /// a record holding a changed one counts as changed too. A stored (not "New") record the first tree lacks is not compared
-        /// (CurrentMpColapse adds a read visit and sample to the tree a second time).</summary>
+        /// <summary>
+        /// Collects the differing values of the two record trees, member by member and list element
+        /// by index; a record holding a changed one counts as changed too. A stored (not "New")
+        /// record the first tree lacks is not compared (CurrentMpColapse adds a read visit and
+        /// sample to the tree a second time).
+        /// </summary>
         public static bool DiffTo(this object was_, object now_, DiffContextContainer diff_, eDiffMode mode_)
         {
             diff_.Root ??= now_;
-            if (now_ == null || was_ == null && (string)now_.GetType().GetProperty("recordstatus")?.GetValue(now_) != "New") return false;
+            if (now_ == null || was_ == null && (string)now_.GetType().GetProperty("recordstatus")?.GetValue(now_) != "New")
+                return false;
             var changed = false;
             foreach (var p in now_.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
@@ -129,7 +134,10 @@ namespace WebPortal.Types
             return changed;
         }
 
-        /// <summary>The compared-to patient with each changed record marked "Dirty" (records never stored stay "New"), or null when nothing differs.</summary>
+        /// <summary>
+        /// The compared-to patient with each changed record marked "Dirty" (records never stored
+        /// stay "New"), or null when nothing differs.
+        /// </summary>
         public static Patient UpdatePatiendObj(Patient was_, DiffContextContainer diff_)
         {
             if (diff_.Changes.Count == 0) return null;
@@ -149,20 +157,35 @@ namespace WebPortal.Types
         }
 
         /// <summary>Orders each test (by its code) on the patient's first sample; the errors of each test.</summary>
-        public static async Task<List<List<SaveUpdateError>>> UpdateTestOrders(this MySqlConnection db_, MySqlTransaction txn_, Patient patient_, List<TestOrder> tests_)
+        public static async Task<List<List<SaveUpdateError>>> UpdateTestOrders(this MySqlConnection db_, MySqlTransaction txn_,
+            Patient patient_, List<TestOrder> tests_)
         {
             var result = new List<List<SaveUpdateError>>();
             var sample = patient_.Visits.FirstOrDefault()?.Samples.FirstOrDefault();
             foreach (var t in tests_ ?? new List<TestOrder>())
             {
                 var errors = new List<SaveUpdateError>();
-                var testId = await db_.QueryFirstOrDefaultAsync<int?>("SELECT ts_id FROM systests WHERE ts_code = @code", new { code = t.TestCode }, txn_);
+                var testId = await db_.QueryFirstOrDefaultAsync<int?>(
+                    "SELECT ts_id FROM systests WHERE ts_code = @code", new { code = t.TestCode }, txn_);
                 if (sample == null || testId == null)
-                    errors.Add(new SaveUpdateError { ErrorCode = WP2Error.SaveError, FieldName = t.TestCode,
-                        ErrorText = sample == null ? $"No sample to order '{t.TestCode}' on for {t.OrderedFor}" : $"Unknown test '{t.TestCode}'" });
+                    errors.Add(new SaveUpdateError
+                    {
+                        ErrorCode = WP2Error.SaveError,
+                        FieldName = t.TestCode,
+                        ErrorText = sample == null
+                            ? $"No sample to order '{t.TestCode}' on for {t.OrderedFor}"
+                            : $"Unknown test '{t.TestCode}'"
+                    });
                 else
-                    await db_.InsertAsync(new Order { sample_sid = sample.sid, test = testId, status = "O", priority = t.Priority,
-                        requested_timestamp = DateTime.Now, ordering_provider = sample.Ordering_provider }, txn_);
+                    await db_.InsertAsync(new Order
+                    {
+                        sample_sid = sample.sid,
+                        test = testId,
+                        status = "O",
+                        priority = t.Priority,
+                        requested_timestamp = DateTime.Now,
+                        ordering_provider = sample.Ordering_provider
+                    }, txn_);
                 result.Add(errors);
             }
             return result;
