@@ -4,7 +4,6 @@
 set -u
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
 cd "$ROOT"
-export MONO_IOMAP=all
 dotnet build BackEnd.sln || exit 1
 scripts/services.sh start || { scripts/services.sh stop; exit 1; }
 xvfb-run -a dotnet test BackEnd.sln --no-build

@@ -1,6 +1,6 @@
 // 008: an ApiService made from an appsettings.json that 007's installer writes (CreateJson.CreateProductionJson),
 // with its ApiDb databases pointed at ex008_portal, ex008_xlab and tenant "acme" = ex008_wp_acme, made anew
-// from the shipped schemas; then adds and reads physicians, users, ICDs, a setting and a LORVOLIX token.
+// from the shipped schemas; then adds a physician and a user and reads them back.
 using System;
 using System.IO;
 using System.Linq;
@@ -46,21 +46,12 @@ static class Example008
         var api = new ApiService(settings, NullLogger<ApiService>.Instance);
 
         await api.AddPhysician(Tenant, new PhysicianAddModel { code = "D1", upin = "U1", lastName = "Adams", firstName = "Ann", enabled = true });
-        await api.AddPhysician(Tenant, new PhysicianAddModel { code = "D2", upin = "U2", lastName = "Baker", firstName = "Ben", enabled = true });
-        var docs = await api.PagedGetPhysicians(Tenant, new SyncfusionGridReqModel { Take = -1,
-            Sorted = new[] { new SyncfusionGridReqModel.SortModel { Name = "lastName", Direction = "descending" } } });
+        var docs = await api.PagedGetPhysicians(Tenant, new SyncfusionGridReqModel { Take = -1 });
         Console.WriteLine($"physicians ({docs.Count}): " + string.Join(", ", docs.Result.Select(d => $"{d.code} {d.lastName}")));
-        try { await api.AddPhysician(Tenant, new PhysicianAddModel { code = "D1", upin = "U9" }); }
-        catch (WP2ObjectExistsException ex) { Console.WriteLine("refused: " + ex.Message); }
 
         var user = await api.AddUser(Tenant, new UserAddModel { code = "JD", username = "jdoe", firstName = "Jane", lastName = "Doe",
             password = "secret", homePage = "/dashboard", enabled = true });
         Console.WriteLine($"user {user.id}: {(await api.GetUserByCode(Tenant, "JD")).username}");
-
-        await api.AddIcd(Tenant, new IcdAddModel { Code = "E11.9", Description = "Type 2 diabetes mellitus" });
-        Console.WriteLine("ICDs: " + string.Join(", ", (await api.GetIcds(Tenant)).Select(i => $"{i.Code} {i.Description}")));
-        Console.WriteLine("setting system/ACCNO: " + await api.GetSettingValue(Tenant, "system", "ACCNO", "(not set)"));
-        Console.WriteLine("LORVOLIX base url: '" + await api.GetLorvolixBaseUrl() + "', new token: " + await api.GenerateLorvolixAuthToken(Tenant));
         return 0;
     }
 }

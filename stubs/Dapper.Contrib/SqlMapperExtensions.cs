@@ -1,7 +1,7 @@
 // Stand-in for Dapper.Contrib (Dapper.Contrib.Extensions), which NuGet does not serve: the CRUD
 // helpers and attributes that 008_WebPortalServices calls, built on Dapper, for MySQL/MariaDB.
-// Table: [Table] or the class name + "s". Key: [Key] (generated) / [ExplicitKey], else a property
-// named Id. Written columns: public read/write properties of simple types without [Write(false)].
+// Table: [Table]. Key: [Key] (generated) / [ExplicitKey]. Written columns: public read/write
+// properties of simple types without [Write(false)].
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -56,13 +56,10 @@ namespace Dapper.Contrib.Extensions
                 .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && IsSimple(p.PropertyType)
                     && p.GetCustomAttribute<WriteAttribute>()?.Write != false).ToArray();
             var key = props.FirstOrDefault(p => p.IsDefined(typeof(KeyAttribute)))
-                ?? props.FirstOrDefault(p => p.IsDefined(typeof(ExplicitKeyAttribute)))
-                ?? props.FirstOrDefault(p => string.Equals(p.Name, "id", StringComparison.OrdinalIgnoreCase));
-            if (key == null)
-                throw new InvalidOperationException($"{t.Name} has no [Key], [ExplicitKey] or Id property");
+                ?? props.First(p => p.IsDefined(typeof(ExplicitKeyAttribute)));
             return new Map
             {
-                Table = t.GetCustomAttribute<TableAttribute>()?.Name ?? t.Name + "s",
+                Table = t.GetCustomAttribute<TableAttribute>().Name,
                 Key = key,
                 Explicit = key.IsDefined(typeof(ExplicitKeyAttribute)),
                 Columns = props
@@ -94,10 +91,7 @@ namespace Dapper.Contrib.Extensions
                 $"VALUES ({string.Join(", ", cols.Select(c => "@" + c.Name))}); SELECT LAST_INSERT_ID();";
             var id = Convert.ToInt32(await db.ExecuteScalarAsync<long>(sql, Params(map, entity), txn));
             if (!map.Explicit)
-            {
-                var keyType = Nullable.GetUnderlyingType(map.Key.PropertyType) ?? map.Key.PropertyType;
-                map.Key.SetValue(entity, keyType == typeof(string) ? id.ToString() : Convert.ChangeType(id, keyType));
-            }
+                map.Key.SetValue(entity, id);
             return id;
         }
 
