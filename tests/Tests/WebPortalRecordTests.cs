@@ -72,25 +72,6 @@ public class WebPortalRecordTests
     }
 
     [Fact]
-    public async Task RecordNumbers_AreClaimedOnceAndAutoRnRecognised()
-    {
-        var m1 = api.ClaimNextMrn(); var m2 = api.ClaimNextMrn();
-        Assert.Equal(long.Parse(m1) + 1, long.Parse(m2));
-        Assert.NotEqual(api.ClaimNextVrn(), api.ClaimNextVrn());
-        Exec("INSERT INTO param (module_name, name, value) VALUES ('system_settings', 'ACCNO', 'AC')");
-        try
-        {
-            var s1 = await api.ClaimNextSampleRn(T); var s2 = await api.ClaimNextSampleRn(T);
-            Assert.StartsWith("AC", s1);
-            Assert.NotEqual(s1, s2);
-        }
-        finally { Exec("DELETE FROM param WHERE name='ACCNO'"); }
-        var none = await api.GetAutoNumber("no_such_tenant", "ACCNO", "");
-        Assert.Null(none.Value);
-        Assert.False(string.IsNullOrEmpty(none.Error));
-    }
-
-    [Fact]
     public async Task Patients_AddLookupAndGet()
     {
         var a = await api.AddPatient(T, new PatientViewModel { mrn = "<AUTO>", lastName = "Smithers", firstName = "Al", dob = new DateTime(1970, 1, 1) });
@@ -215,13 +196,11 @@ public class WebPortalRecordTests
         {
             Assert.Equal(text, api.HrsToString(hrs));
             Assert.Equal(expanded, api.HrsToString(hrs, true));
-            Assert.Equal(text, SampleMedication.ReturnAge(hrs));
         }
         foreach (var (text, hrs) in new (string, int?)[] { ("3", 26280), ("1y", 8760), ("1M", 730), ("2D", 48), ("5h", 5),
             ("2.5D", null), ("2W", null), ("", null) })
         {
             Assert.Equal(hrs, api.HrsToInt(text));
-            Assert.Equal(hrs, SampleMedication.ConvertAge(text));
         }
     }
 

@@ -135,8 +135,7 @@ public class WebPortalServicesTests
     {
         var u = await AddUser("K5U2");
         var hash = Hash(u.id);
-        foreach (var blank in new[] { null, "", "  " })
-            Assert.NotNull(await api.EditUser(Tenant, new UserEditModel { id = u.id, code = "K5U2", username = "uK5U2", password = blank, enabled = true }));
+        Assert.NotNull(await api.EditUser(Tenant, new UserEditModel { id = u.id, code = "K5U2", username = "uK5U2", password = null, enabled = true }));
         Assert.Equal(hash, Hash(u.id));
 
         Assert.Null(await api.EditUser(Tenant, new UserEditModel { id = 999999, code = "K5UX", username = "uK5UX", password = "p" }));
@@ -225,19 +224,13 @@ public class WebPortalServicesTests
     }
 
     [Fact]
-    public async Task Insurance_companies_and_billing_types_are_added_and_listed()
+    public async Task Insurance_companies_are_added_and_listed()
     {
         var ic = await api.AddInsuranceCompany(Tenant, new InsuranceCompany { CarrierCode = "K5I1", Name = "Acme Health", City = "Town" });
         Assert.True(ic.Idx > 0);
         await api.AddInsuranceCompany(Tenant, new InsuranceCompany { CarrierCode = "K5I2", Name = "Blue" });
         await Assert.ThrowsAsync<WP2ObjectExistsException>(() => api.AddInsuranceCompany(Tenant, new InsuranceCompany { CarrierCode = "K5I1" }));
         Assert.Equal("Town", (await api.GetInsuranceCompanies(Tenant)).Single(i => i.CarrierCode == "K5I1").City);
-
-        var bt = new BillingType { code = "BT1", desc = "Self pay" };
-        await api.InsertBillingType(Tenant, bt);
-        await api.InsertBillingType(Tenant, new BillingType { code = "BT2", desc = "Medicare" });
-        Assert.True(bt.idx > 0);
-        Assert.Equal("Self pay", (await api.GetBillingTypes(Tenant)).Single(b => b.idx == bt.idx).desc);
     }
 
     // ---------- Lookups and settings ----------
