@@ -56,6 +56,18 @@ public class WebPortalFixture
     // A connection to one of the three databases (XLabDb, TenantDb, PortalDb).
     public static MySqlConnection Open(string db) => new MySqlConnection(Server + ";Database=" + db);
 
+    // The first value (or row) one query gives, and the rows a statement touched; on the tenant unless db is given.
+    public static T Q<T>(string sql, object p = null, string db = null)
+    {
+        using var cn = Open(db ?? TenantDb);
+        return cn.QueryFirstOrDefault<T>(sql, p);
+    }
+    public static int Exec(string sql, object p = null, string db = null)
+    {
+        using var cn = Open(db ?? TenantDb);
+        return cn.Execute(sql, p);
+    }
+
     // stubs/PortalPeers (scripts/services.sh): the Web Portal Client at its root, LORVOLIX under api/lorvolix/.
     public static readonly string Peers = Environment.GetEnvironmentVariable("PORTAL_CLIENT_URL") ?? "http://127.0.0.1:5080/";
     public LorvolixHttpClient Lorvolix(ClaimsPrincipal user) => new(Api, new HttpClient { BaseAddress = new Uri(Peers + "api/lorvolix/") }, user);

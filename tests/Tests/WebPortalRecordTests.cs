@@ -8,6 +8,7 @@ using Dapper;
 using WebPortal.Services;
 using WebPortal.Types;
 using Xunit;
+using static WebPortalFixture;
 using Search = WebPortal.Types.SyncfusionGridReqModel.SearchModel;
 using Sort = WebPortal.Types.SyncfusionGridReqModel.SortModel;
 
@@ -22,16 +23,6 @@ public class WebPortalRecordTests
     readonly WebPortalFixture fx;
     public WebPortalRecordTests(WebPortalFixture f) { fx = f; api = f.Api; }
 
-    static T1 Q<T1>(string sql, object p = null, string db = null)
-    {
-        using var cn = WebPortalFixture.Open(db ?? WebPortalFixture.TenantDb);
-        return cn.QueryFirstOrDefault<T1>(sql, p);
-    }
-    static int Exec(string sql, object p = null, string db = null)
-    {
-        using var cn = WebPortalFixture.Open(db ?? WebPortalFixture.TenantDb);
-        return cn.Execute(sql, p);
-    }
     static int Count(string sqlFrom, object p = null) => Q<int>("SELECT COUNT(*) FROM " + sqlFrom, p);
     static int TestId(string code)
     {

@@ -31,18 +31,6 @@ public class WebPortalServicesTests
 
     static Dictionary<string, object> Show(string name) => new() { [name] = 1 };
 
-    static void Sql(string sql, object p = null, string db = null)
-    {
-        using var cn = Open(db ?? TenantDb);
-        cn.Execute(sql, p);
-    }
-
-    static T Scalar<T>(string sql, object p = null, string db = null)
-    {
-        using var cn = Open(db ?? TenantDb);
-        return cn.ExecuteScalar<T>(sql, p);
-    }
-
     Task<PhysicianViewModel> AddDoc(string code, string last, bool enabled = true)
         => api.AddPhysician(Tenant, new PhysicianAddModel { code = code, upin = "U" + code, lastName = last, firstName = "F" + code, enabled = enabled });
 
@@ -110,7 +98,7 @@ public class WebPortalServicesTests
         => api.AddUser(Tenant, new UserAddModel { code = code, username = "u" + code, firstName = "F" + code, lastName = "L" + code,
             password = password, homePage = "/home", enabled = enabled, acl = acl });
 
-    static string Hash(int id) => Scalar<string>("SELECT password FROM user WHERE user_id = @id", new { id });
+    static string Hash(int id) => Q<string>("SELECT password FROM user WHERE user_id = @id", new { id });
 
     [Fact]
     public async Task Users_are_added_with_a_hash_found_and_edited()
@@ -219,7 +207,7 @@ public class WebPortalServicesTests
         Assert.Equal(new[] { "K5TA", "K5TB" }, page.Result.Select(t => t.ts_code));
         Assert.Equal("K5TB", (await api.PagedGetAllSystests(Tenant, Grid("ts_visible", "0", equal: true))).Result.Single().ts_code);
 
-        Sql("INSERT IGNORE INTO systest_priority (code, `desc`) VALUES ('R', 'Routine'), ('S', 'Stat')");
+        Exec("INSERT IGNORE INTO systest_priority (code, `desc`) VALUES ('R', 'Routine'), ('S', 'Stat')");
         Assert.Equal("Stat", (await api.GetTestPriorities(Tenant)).Single(p => p.code == "S").desc);
     }
 
@@ -238,13 +226,13 @@ public class WebPortalServicesTests
     [Fact]
     public async Task Lookup_tables_are_read()
     {
-        Sql(@"INSERT INTO race (code, description) VALUES ('K5W', 'White'), ('K5B', 'Black');
+        Exec(@"INSERT INTO race (code, description) VALUES ('K5W', 'White'), ('K5B', 'Black');
 INSERT INTO ethnicgroup (code, description) VALUES ('K5H', 'Hispanic'), ('K5N', 'Not hispanic');
 INSERT INTO relationship (Code, Description) VALUES ('K5SELF', 'Self'), ('K5SPO', 'Spouse');
 INSERT INTO homepage (name, url) VALUES ('K5Dash', '/dash'), ('K5Inbox', '/inbox');
 INSERT INTO param (module_name, name, value) VALUES ('sex', 'K5M', 'Male'), ('sex', 'K5F', 'Female'),
  ('units_height', 'K5cm', 'Centimetres'), ('units_height', 'K5in', 'Inches'), ('units_weight', 'K5kg', 'Kilograms'), ('units_weight', 'K5lb', 'Pounds')");
-        Sql("INSERT INTO ethnicgroup (e_code, e_desc) VALUES ('K51', 'Hispanic'), ('K52', 'Other')", db: XLabDb);
+        Exec("INSERT INTO ethnicgroup (e_code, e_desc) VALUES ('K51', 'Hispanic'), ('K52', 'Other')", db: XLabDb);
 
         Assert.Equal("Black", (await api.GetRaces(Tenant)).Single(r => r.code == "K5B").description);
         Assert.Equal("Hispanic", (await api.GetEthnicGroups(Tenant)).Single(e => e.code == "K5H").description);
@@ -259,7 +247,7 @@ INSERT INTO param (module_name, name, value) VALUES ('sex', 'K5M', 'Male'), ('se
     [Fact]
     public async Task The_nav_strip_for_a_user_holds_the_items_whose_permission_bits_it_has()
     {
-        Sql(@"INSERT INTO navstrip (Name, Url, Parent, `Order`, Permission) VALUES
+        Exec(@"INSERT INTO navstrip (Name, Url, Parent, `Order`, Permission) VALUES
 ('NavB', '/b', 0, 2, 1), ('NavA', '/a', 0, 1, 5), ('NavC', '/c', 0, 3, 2), ('NavD', '/d', 1, 0, 4)");
         var u = await AddUser("K5N1", acl: (WebPortalUser.eACL)5);
         var none = await AddUser("K5N2");
@@ -273,7 +261,7 @@ INSERT INTO param (module_name, name, value) VALUES ('sex', 'K5M', 'Male'), ('se
     [Fact]
     public async Task Field_metadata_is_read_all_or_by_section()
     {
-        Sql(@"INSERT INTO requiredfields (fdto, field, required) VALUES
+        Exec(@"INSERT INTO requiredfields (fdto, field, required) VALUES
 ('fmPatient', 'lastName', 1), ('fmPatient', 'ssn', 0), ('fmVisit', 'room', 1)");
         var p = await api.GetFieldMetadataFor(Tenant, "fmPatient");
         Assert.Equal(new[] { ("lastName", true), ("ssn", false) }, p.Select(f => (f.field, f.required)).OrderBy(f => f.field));
@@ -284,7 +272,7 @@ INSERT INTO param (module_name, name, value) VALUES ('sex', 'K5M', 'Male'), ('se
     [Fact]
     public async Task Settings_are_read_all_by_module_or_one_with_a_default_when_missing()
     {
-        Sql(@"INSERT INTO param (module_name, name, value) VALUES
+        Exec(@"INSERT INTO param (module_name, name, value) VALUES
 ('stMod', 'a', 'one'), ('stMod', 'b', ''), ('stMod', 'c', NULL), ('stOther', 'a', 'two')");
         Assert.Equal(4, (await api.GetAllSettings(Tenant)).Count(s => s.module.StartsWith("st")));
         Assert.Equal(new[] { "a", "b", "c" }, (await api.GetSettingsByModule(Tenant, "stMod")).Select(s => s.name).OrderBy(n => n));
@@ -303,11 +291,11 @@ INSERT INTO param (module_name, name, value) VALUES ('sex', 'K5M', 'Male'), ('se
     [Fact]
     public async Task The_lorvolix_base_url_comes_from_the_xdataserver_row()
     {
-        Sql("DELETE FROM xdataserver WHERE xds_name = 'LORVOLIX-API'", db: XLabDb);
+        Exec("DELETE FROM xdataserver WHERE xds_name = 'LORVOLIX-API'", db: XLabDb);
         Assert.Equal("", await api.GetLorvolixBaseUrl());
-        Sql("INSERT INTO xdataserver (xds_name, xds_ip, xds_port) VALUES ('LORVOLIX-API', '127.0.0.1', 8443), ('OTHER', 'h', 1)", db: XLabDb);
+        Exec("INSERT INTO xdataserver (xds_name, xds_ip, xds_port) VALUES ('LORVOLIX-API', '127.0.0.1', 8443), ('OTHER', 'h', 1)", db: XLabDb);
         try { Assert.Equal("https://127.0.0.1:8443/api/lorvolix/", await api.GetLorvolixBaseUrl()); }
-        finally { Sql("DELETE FROM xdataserver WHERE xds_name IN ('LORVOLIX-API', 'OTHER')", db: XLabDb); }
+        finally { Exec("DELETE FROM xdataserver WHERE xds_name IN ('LORVOLIX-API', 'OTHER')", db: XLabDb); }
     }
 
     [Fact]
@@ -317,7 +305,7 @@ INSERT INTO param (module_name, name, value) VALUES ('sex', 'K5M', 'Male'), ('se
         var t2 = await api.GenerateLorvolixAuthToken(Tenant);
         Assert.NotEqual(t1, t2);
         Assert.Equal(32, Convert.FromBase64String(t1).Length);
-        Assert.Equal(2, Scalar<int>("SELECT COUNT(*) FROM lorvolix_tokens WHERE token IN (@t1, @t2)", new { t1, t2 }));
+        Assert.Equal(2, Q<int>("SELECT COUNT(*) FROM lorvolix_tokens WHERE token IN (@t1, @t2)", new { t1, t2 }));
     }
 
     static readonly ClaimsPrincipal User = new(new ClaimsIdentity(new[] { new Claim("client_id", Tenant) }));
@@ -335,7 +323,7 @@ INSERT INTO param (module_name, name, value) VALUES ('sex', 'K5M', 'Male'), ('se
     public async Task Lorvolix_is_told_each_notification_with_a_new_token()
     {
         var lorvolix = fx.Lorvolix(User);
-        var (told, tokens) = ((await Told()).Count, Scalar<int>("SELECT COUNT(*) FROM lorvolix_tokens"));
+        var (told, tokens) = ((await Told()).Count, Q<int>("SELECT COUNT(*) FROM lorvolix_tokens"));
         await lorvolix.NotifyAboutNewPatient(new { patientId = 1 });
         await lorvolix.NotifyAboutModifyPatient(new { patientId = 2 });
         await lorvolix.CancelOrder(new { orderId = 3 });
@@ -343,7 +331,7 @@ INSERT INTO param (module_name, name, value) VALUES ('sex', 'K5M', 'Male'), ('se
         await lorvolix.SendAPQuery("S4", default);
         Assert.Equal(new[] { ("patients/create", "{\"patientId\":1}"), ("patients/update", "{\"patientId\":2}"), ("patients/order/cancel", "{\"orderId\":3}"),
             ("insurance/create", "{\"code\":\"IC\"}"), ("sample/apquery", "{\"sampleId\":\"S4\"}") }, await Told(told));
-        Assert.Equal(tokens + 5, Scalar<int>("SELECT COUNT(*) FROM lorvolix_tokens"));
+        Assert.Equal(tokens + 5, Q<int>("SELECT COUNT(*) FROM lorvolix_tokens"));
     }
 
     [Fact]
@@ -370,11 +358,11 @@ INSERT INTO param (module_name, name, value) VALUES ('sex', 'K5M', 'Male'), ('se
     {
         using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{FreePort()}/api/lorvolix/") };
         var lorvolix = new LorvolixHttpClient(api, http, User);
-        var tokens = Scalar<int>("SELECT COUNT(*) FROM lorvolix_tokens");
+        var tokens = Q<int>("SELECT COUNT(*) FROM lorvolix_tokens");
 
         var ex = await Assert.ThrowsAsync<ApiProblemDetailsException>(() => lorvolix.NotifyAboutNewPatient(new { mrn = "1" }));
         Assert.Equal(("Unable to communicate with LORVOLIX", 500, "Network Error"), (ex.Details.Detail, ex.Details.Status, ex.Details.Title));
-        Assert.Equal(tokens + 1, Scalar<int>("SELECT COUNT(*) FROM lorvolix_tokens"));
+        Assert.Equal(tokens + 1, Q<int>("SELECT COUNT(*) FROM lorvolix_tokens"));
     }
 
     // ---------- Web Portal Client ----------

@@ -74,7 +74,6 @@ INSERT IGNORE INTO relationship VALUES (7001,'SELF','Self'),(7002,'SPOUSE','Spou
 
     static MySqlConnection Lab() => WebPortalFixture.Open(WebPortalFixture.XLabDb);
     static MySqlConnection Ten() => WebPortalFixture.Open(WebPortalFixture.TenantDb);
-    static T1 One<T1>(MySqlConnection cn, string sql) { using (cn) return cn.QueryFirstOrDefault<T1>(sql); }
 
     // New tenant patient from the LIS patient X7M1, saved as the portal saves it.
     async Task<MasterPatientObject> CreateAndStore()
@@ -119,7 +118,7 @@ INSERT IGNORE INTO relationship VALUES (7001,'SELF','Self'),(7002,'SPOUSE','Spou
         var s = await f.Api.xLab_ReadSample("NONE");
         Assert.NotEqual(eStatus.VALID, s.Status);
         Assert.True(await f.Api.xLab_DeleteSample("NONE"));
-        Assert.Equal(4, One<int>(Lab(), "SELECT COUNT(*) FROM orders WHERE o_status <> 'D'"));
+        Assert.Equal(4, WebPortalFixture.Q<int>("SELECT COUNT(*) FROM orders WHERE o_status <> 'D'", db: WebPortalFixture.XLabDb));
     }
 
     [Fact]
