@@ -244,13 +244,14 @@ namespace MySql.Conn
                                 i++;
                                 if (lines[j].StartsWith("DELIMITER"))
                                 {
-                                    i++;
+                                    i = j;
                                     break;
                                 }
                             }
 
                         }
                         funcs_.Add(sbFunc.ToString());
+                        sbFunc.Clear();
                     }
                     else
                     {

@@ -67,8 +67,8 @@ namespace LoggingAndProgress
             if (!string.IsNullOrWhiteSpace(m_LogFilePath))
             {
                 // The name is stamped to the minute, e.g. type "Zip" at 14:05 on 3 March 2024
-                // gives "Zip-202403031405.log "; two calls within one minute share a file.
-                var logFileName = type_ + "-" + (DateTime.Now.ToString("yyyyMMddHHmm")) + ".log ";
+                // gives "Zip-202403031405.log"; two calls within one minute share a file.
+                var logFileName = type_ + "-" + (DateTime.Now.ToString("yyyyMMddHHmm")) + ".log";
                 if (!System.IO.Directory.Exists(m_LogFilePath)) { System.IO.Directory.CreateDirectory(m_LogFilePath); }
                 m_LogFile = Path.Combine(m_LogFilePath, logFileName);
                 rtbAdd("Log File Created at: " + m_LogFile);

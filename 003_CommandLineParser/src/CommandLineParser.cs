@@ -14,7 +14,7 @@ namespace CommandLineParser { public class CommandLineParse
 
         foreach (string arg in args)
         {
-            // Arguments without the prefix are skipped. A repeated name makes Add throw.
+            // Arguments without the prefix are skipped. A repeated name keeps its last value.
             if (arg.StartsWith(delimiter_))
             {
                 string arg_ = arg.Substring(delimiter_.Length).Trim();
@@ -23,11 +23,11 @@ namespace CommandLineParser { public class CommandLineParse
                     // Split at the first '=' only, so a value may itself contain '=': "key=a=b"
                     // gives key "key", value "a=b".
                     string[] tokens = arg_.Split(new char[] { '=' }, 2);
-                    ((Dictionary<string, string>)kParams).Add(tokens[0].Trim(), tokens[1].Trim());
+                    ((Dictionary<string, string>)kParams)[tokens[0].Trim()] = tokens[1].Trim();
                 }
                 else
                 {
-                    ((Dictionary<string, string>)kParams).Add(arg_, "true");
+                    ((Dictionary<string, string>)kParams)[arg_] = "true";
                 }
             }
         }

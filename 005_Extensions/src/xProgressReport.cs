@@ -60,8 +60,8 @@ namespace Extensions
         public static void Inc(this ProgressBar pb_, State state, string msg, long totalFiles, long filesExtracted)
         {
             // Percent done on a 0 to 100 scale, independent of Maximum. For example, 3 of 12 files
-            // gives 25.
-            int value = (int)(((float)filesExtracted / (float)totalFiles) * 100);
+            // gives 25; no files at all give 0.
+            int value = totalFiles == 0 ? 0 : (int)(((float)filesExtracted / (float)totalFiles) * 100);
 
             switch (state)
             {

@@ -36,7 +36,7 @@ namespace MySqlClient
             string paramName,
             Object value_,
             MySqlClientProxy dbSQL,
-            eStringAfiOptions opts_ = eStringAfiOptions.None)
+            eStringAfiOptions opts_ = eStringAfiOptions.Brackets | eStringAfiOptions.Quotes)
         {
             try
             {
@@ -45,12 +45,12 @@ namespace MySqlClient
                     string paramNull = paramName + "_null";
 
                     dbSQL.AddWithValue(paramNull, "true", eStringAfiOptions.Brackets | eStringAfiOptions.Quotes);
-                    dbSQL.AddWithValue(paramName, value_, eStringAfiOptions.Brackets | eStringAfiOptions.Quotes);
+                    dbSQL.AddWithValue(paramName, value_, opts_);
 
                     return paramName;
                 }
 
-                dbSQL.AddWithValue(paramName, value_, eStringAfiOptions.Brackets | eStringAfiOptions.Quotes);
+                dbSQL.AddWithValue(paramName, value_, opts_);
 
                 return paramName;
 

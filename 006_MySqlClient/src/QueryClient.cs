@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using xEngine.Framework;
 
@@ -145,7 +146,7 @@ namespace MySqlClient
         private QueryResponse handleMessage(xwmQueryServerResponse xwm)
         {
 
-            var bf = new BinaryFormatter();
+            var bf = new BinaryFormatter() { Binder = new ResponseBinder() };
 
             MemoryStream ms = null;
 
@@ -236,6 +237,26 @@ namespace MySqlClient
             }
 
             return xwm_;
+        }
+
+        /// <summary>
+        /// Lets a response blob make only the types that a query server answers with.
+        /// </summary>
+        private class ResponseBinder : SerializationBinder
+        {
+            private static readonly Type[] answerTypes = { typeof(DataTable), typeof(Version), typeof(int), typeof(string), typeof(byte[]) };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+
+                if (Array.IndexOf(answerTypes, type) < 0)
+                {
+                    throw new SerializationException("Unexpected type in the query server's response: " + typeName);
+                }
+
+                return type;
+            }
         }
     }
 }

@@ -91,7 +91,8 @@ namespace MySqlClient
                 Thread.Sleep(50);   // Function deliberately lazy
             }
 
-            while (true)
+            // Each pooled socket may have gone stale, so a request is tried on every one and a new one
+            for (int attempt = 0; attempt <= MaxConnections; attempt++)
             {
                 System.Exception ex;
                 if (this.TrySendRequest(xwm_, out xwmQueryServerResponse xwmout, out ex))
@@ -99,6 +100,8 @@ namespace MySqlClient
                 while (!this.EnsureCapacity())
                     ;
             }
+
+            return rv;
         }
 
 
@@ -172,7 +175,7 @@ namespace MySqlClient
 
                         ce.OnConnection(args);
 
-                        Thread.Sleep(m_EnsureSleepTime);
+                        Monitor.Wait(m_pool.SyncRoot, m_EnsureSleepTime);
 
                     }
 

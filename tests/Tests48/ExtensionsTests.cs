@@ -29,6 +29,8 @@ public class ExtensionsTests
         Assert.Equal((0, 0, 50), (pb.Minimum, pb.Value, pb.Maximum));
         pb.Inc(State.going, "", 12, 6);    // 50 == Maximum: left to complete
         Assert.Equal(0, pb.Value);
+        pb.Inc(State.going, "", 0, 1);
+        Assert.Equal(0, pb.Value);
         pb.Set(49);
         pb.Inc();
         pb.Inc();

@@ -32,7 +32,7 @@ public class LoggingAndProgressTests : IDisposable
         lp.m_LogFilePath = dir;
         lp.createLogFile("Zip");
         var file = Assert.Single(Directory.GetFiles(dir));
-        Assert.Matches(@"^Zip-\d{12}\.log $", Path.GetFileName(file));
+        Assert.Matches(@"^Zip-\d{12}\.log$", Path.GetFileName(file));
         lp.rtbAdd("plain line");
         lp.rtbAdd("error line", true);
         lp.rtbAdd("info line", new TextStyleManager(rtb).Info);

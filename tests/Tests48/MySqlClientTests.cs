@@ -17,7 +17,7 @@ public class QueryServerFixture : IDisposable
 {
     static readonly string m_dir = Path.GetDirectoryName(new Uri(typeof(QueryServerFixture).Assembly.CodeBase).LocalPath);
     public static readonly string Db = "t006_" + Regex.Replace(Path.GetFileName(Path.GetFullPath(Path.Combine(m_dir, "../../../../.."))), "[^A-Za-z0-9]", "_");
-    readonly int Port = FreePort();
+    public readonly int Port = FreePort();
     readonly string m_xml = Path.Combine(Path.GetTempPath(), Db + "_xQueryClient.xml");
     Process m_server;
 
@@ -186,6 +186,16 @@ public class MySqlClientTests : IClassFixture<QueryServerFixture>
             Assert.True(pending.Wait(30000));
             Assert.Equal(7, pending.Result);
             lock (seen) Assert.Equal(eConnectionEvent.Connected, seen.Last());
+
+            // a server that takes each connection and drops it: the request gives up with an error
+            m_fx.StopServer();
+            var dropper = new TcpListener(System.Net.IPAddress.Loopback, m_fx.Port);
+            dropper.Start();
+            Task.Run(() => { try { while (true) dropper.AcceptTcpClient().Close(); } catch (SocketException) { } });
+            Task<int> dropped = Task.Run(() => new MySqlClientProxy(QueryServerFixture.Db).GetScalarInt("SELECT 8"));
+            var ex = Assert.Throws<AggregateException>(() => dropped.Wait(30000));
+            dropper.Stop();
+            Assert.Contains("Connection Error", ex.InnerException.Message);
         }
         finally
         {

@@ -91,10 +91,10 @@ namespace MySqlClient.Details
 		public void OnSocketError(eTransportError error_, string message_)
 		{
 			m_parent.Connected = false;
+			m_lastError = message_;
 
 			if (error_ == eTransportError.Timeout) { m_events[(int)eEvent.Timeout].Set(); return; }
 
-			m_lastError = message_;
 			m_events[(int)eEvent.Error].Set();
 		}
 
