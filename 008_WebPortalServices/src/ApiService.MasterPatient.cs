@@ -54,7 +54,7 @@ namespace WebPortal.Services
                         {
                             if (!CheckLastModified(origPatient, p, errorList))
                             {
-                                await clientTxn.CommitAsync(cts.Token);
+                                await clientTxn.RollbackAsync(cts.Token);
                                 return errorList;
                             }
                         }

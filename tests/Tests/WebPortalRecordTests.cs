@@ -327,6 +327,9 @@ public class WebPortalRecordTests
         first.lastmodified = new DateTime(2000, 1, 1); first.Patient_lname = "Mass3";
         Assert.Equal("Patient", Assert.Single(await api.SaveMasterPatient(T, new MasterPatientObject { Patients = { first } }, lorvolix)).FieldName);
         Assert.Equal("Mass2", Q<string>("SELECT patient_lname FROM patient WHERE patient_id=@patient_id", new { first.patient_id }));
+        // Refused as the second patient: the first one's insert is rolled back too.
+        Assert.Single(await api.SaveMasterPatient(T, new MasterPatientObject { Patients = { P("SD" + u), first } }, lorvolix));
+        Assert.Equal(0, Count("patient WHERE patient_mrn=@m", new { m = "MSD" + u }));
 
         var unknown = new MasterPatientObject { Patients = { P("SC" + u) }, Tests = { new TestOrder { TestCode = "NOPE" } } };
         Assert.Contains("NOPE", Assert.Single(await api.SaveMasterPatient(T, unknown, lorvolix)).ErrorText);
