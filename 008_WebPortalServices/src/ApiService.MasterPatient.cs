@@ -159,7 +159,7 @@ namespace WebPortal.Services
                 
                 #region Sending to relay
                 
-                var sampleIds = mpo_.Patients.Select(x=>x.Visits[0].Samples[0].sample_id).ToList();
+                var sampleIds = mpo_.Patients.SelectMany(x=>x.Visits[0].Samples.Take(1)).Select(s=>s.sample_id).ToList();
                 foreach (var sampleId in sampleIds)
                 {
                     try

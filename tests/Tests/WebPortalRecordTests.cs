@@ -330,6 +330,10 @@ public class WebPortalRecordTests
         // Refused as the second patient: the first one's insert is rolled back too.
         Assert.Single(await api.SaveMasterPatient(T, new MasterPatientObject { Patients = { P("SD" + u), first } }, lorvolix));
         Assert.Equal(0, Count("patient WHERE patient_mrn=@m", new { m = "MSD" + u }));
+        // A patient without visits gets an empty one; with no sample there is nothing to query.
+        var bare = new Patient { Patient_mrn = "MSE" + u, patient_id_uuid = Guid.NewGuid().ToString(), Patient_lname = "Mass" };
+        Assert.Empty(await api.SaveMasterPatient(T, new MasterPatientObject { Patients = { bare } }, lorvolix));
+        Assert.Equal(1, Count("visit WHERE patientid=@patient_id", new { bare.patient_id }));
 
         var unknown = new MasterPatientObject { Patients = { P("SC" + u) }, Tests = { new TestOrder { TestCode = "NOPE" } } };
         Assert.Contains("NOPE", Assert.Single(await api.SaveMasterPatient(T, unknown, lorvolix)).ErrorText);
