@@ -719,8 +719,8 @@ WHERE sid = @SampleId;
                     return resp.Data.Values;
                 }
 
-                // The notice uses the first visit and its first sample, so that visit must hold at
-                // least one sample.
+                // The notice uses the first visit and its first sample (0 when that visit holds
+                // none).
                 if (patientExp.Patient.Visits.Count > 0)
                 {
 
@@ -730,7 +730,7 @@ WHERE sid = @SampleId;
                         tenantId = clientId_,
                         patientId = patientExp.Patient.Patient_id,
                         visitId = patientExp.Patient.Visits[0].Idx,
-                        sampleId = patientExp.Patient.Visits[0].Samples[0].Sid
+                        sampleId = patientExp.Patient.Visits[0].Samples.FirstOrDefault()?.Sid ?? 0
                     };
                     await lorvolix_.NotifyAboutNewPatient(nw);
                 }

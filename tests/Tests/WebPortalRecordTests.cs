@@ -295,6 +295,10 @@ public class WebPortalRecordTests
         var dup = NewMpo("Duplicate"); dup.Patient.Patient_mrn = mpo.Patient.Patient_mrn;
         Assert.Contains("Failed to Insert Patient", Assert.Single(await api.SaveChanges(T, dup, lorvolix)).ErrorText);
         Assert.Single(await WebPortalFixture.Told(told));
+
+        var bare = NewMpo("Bare"); bare.Visit = bare.Patient.Visits[0]; bare.Patient.Visits.Clear(); bare.Visit.Samples.Clear();
+        Assert.Empty(await api.SaveChanges(T, bare, lorvolix));
+        Assert.Contains("\"sampleId\":0", Assert.Single(await WebPortalFixture.Told(told + 1)).Body);
     }
 
     [Fact]
