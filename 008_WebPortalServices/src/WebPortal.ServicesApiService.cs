@@ -112,19 +112,18 @@ public partial class ApiService
     {
         if (current_.Visit != null)
         {
-            // The visit is appended, but the sample goes to Visits[0]; if Visits already held
-            // entries, the sample lands on the first one, not on this visit. Calling this twice
-            // adds the visit twice.
+            // The visit is appended and the sample goes to that visit. Calling this twice adds
+            // the visit twice.
             current_.Patient.Visits.Add(current_.Visit);
             if (current_.Sample != null)
             {
                 // A null Samples list is created here so the Add below cannot throw.
-                if (current_.Patient.Visits[0].Samples == null)
+                if (current_.Visit.Samples == null)
                 {
-                    current_.Patient.Visits[0].Samples = new List<Sample>();
+                    current_.Visit.Samples = new List<Sample>();
                 }
                 
-                current_.Patient.Visits[0].Samples.Add(current_.Sample);
+                current_.Visit.Samples.Add(current_.Sample);
             }
         }
         return current_.Patient;

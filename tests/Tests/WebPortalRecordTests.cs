@@ -231,7 +231,8 @@ public class WebPortalRecordTests
         Assert.Single(expanded.SampleMedications);
         var collapsed = api.CurrentMpColapse(new MasterPatientObject { Patient = new Patient { Visits = { new Visit() } }, Visit = new Visit(), Sample = read.Sample });
         Assert.Equal(2, collapsed.Visits.Count);
-        Assert.Same(read.Sample, collapsed.Visits[0].Samples.Single());
+        Assert.Same(read.Sample, collapsed.Visits[1].Samples.Single());
+        Assert.Empty(collapsed.Visits[0].Samples);
 
         p.Patient_fname = "Bea"; p.recordstatus = "Dirty";
         v.recordstatus = "Dirty"; v.Room = "R9";
