@@ -67,9 +67,6 @@ WHERE 1=1
                     break;
                 
                 case (int) Dashboard_View_Mode.All:
-                    sql.AppendLine("AND o.`collected_timestamp` = @timestamp");
-                    dbParams.Add("@timestamp", DateTime.MinValue);
-
                     break;
                 
                 case (int) Dashboard_View_Mode.ForCollection:

@@ -471,6 +471,7 @@ public class WebPortalRecordTests
         Assert.Equal("DBA", await Inbox((int)Inbox_View_Mode.All));
         Assert.Equal("A", await Dashboard(null));
         Assert.Equal("B", await Dashboard((int)Dashboard_View_Mode.ForCollection));
+        Assert.Equal("AB", await Dashboard((int)Dashboard_View_Mode.All));
         var page = await api.PagedReadInboxAsync(T, new InboxReqModel { Take = 1, Skip = 1, Search = M(0).Search, Params = new() { ["FilterType"] = 0 } });
         Assert.Equal((4, "B"), (page.Count, page.Result.Single().patientName[4..5]));
     }
