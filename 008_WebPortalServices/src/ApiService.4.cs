@@ -185,7 +185,7 @@ namespace WebPortal.Services
                 string dbPassword = tempuser.doc_password?.Trim();
                 if(string.IsNullOrEmpty(dbPassword))
                 {
-                    dbPassword = "#" + tempuser.doc_code + "#";
+                    dbPassword = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
                 }
 
                 newUser.password = dbPassword;

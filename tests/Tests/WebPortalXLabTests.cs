@@ -137,9 +137,10 @@ INSERT IGNORE INTO relationship VALUES (7001,'SELF','Self'),(7002,'SPOUSE','Spou
             db.Query<string>("SELECT CONCAT(physician_code,':',physician_fname,' ',physician_lname) FROM physicians WHERE physician_code LIKE 'X7%' ORDER BY 1"));
         Assert.Equal(new[] { "X7COL:Ann Collins", "X7DR1:Greg House", "X7DR2:James Wilson", "X7ORD:Bob Orders" },
             db.Query<string>("SELECT CONCAT(user_code,':',user_fname,' ',user_lname) FROM `user` WHERE user_code LIKE 'X7%' ORDER BY 1"));
-        // Their passwords (a physician without one gets #code#) are stored hashed once.
-        Assert.All(new[] { ("X7COL", "pa"), ("X7ORD", "pb"), ("X7DR1", "pw1"), ("X7DR2", "#X7DR2#") }, u =>
+        // Their passwords are stored hashed once; a physician without one gets a random one, not one made from the code.
+        Assert.All(new[] { ("X7COL", "pa"), ("X7ORD", "pb"), ("X7DR1", "pw1") }, u =>
             Assert.True(Verifies(db.QueryFirst<string>("SELECT password FROM `user` WHERE user_code = @code", new { code = u.Item1 }), u.Item2), u.Item1));
+        Assert.False(Verifies(db.QueryFirst<string>("SELECT password FROM `user` WHERE user_code = 'X7DR2'"), "#X7DR2#"));
         var v = db.QueryFirst("SELECT * FROM visit WHERE visitid = 'X7V1'");
         Assert.Equal(((int)pt.patient_id, "72.5", "180", "12"), ((int)v.patientid, (string)v.height, (string)v.weight, (string)v.room));
         Assert.Equal(Id("SELECT idx FROM billingtype WHERE code = 'X7IN' AND `desc` = 'Insurance'"), (int)v.billingcode);
