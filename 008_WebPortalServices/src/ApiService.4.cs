@@ -154,7 +154,7 @@ namespace WebPortal.Services
             }
             catch(Exception)
             {
-              return -1;
+              return null;
             }
         }
 

@@ -178,6 +178,11 @@ WHERE o.sample_sid = @sid GROUP BY o.order_id ORDER BY 1", new { s.sid }));
 (SELECT COUNT(*) FROM physicians WHERE physician_code LIKE 'X7%'), (SELECT COUNT(*) FROM `user` WHERE user_code LIKE 'X7%'),
 (SELECT COUNT(*) FROM systests WHERE ts_code LIKE 'X7%'), (SELECT COUNT(*) FROM icd WHERE code LIKE 'X7%'),
 (SELECT COUNT(*) FROM medications WHERE name LIKE 'X7%'))"));
+        // A LIS user under a new code whose login a portal user has is not added: no user is recorded (not -1).
+        using (var cn = Lab()) cn.Execute("UPDATE users SET ucode = 'X7ORD2' WHERE UID = 2");
+        var refused = (await f.Api.xLab_CreateNewWpPatient(Client, await f.Api.xLab_ReadMasterPatient(Key1))).Patient.Visits[0].Samples[0];
+        Assert.Null(refused.Orderedby);
+        Assert.All(refused.Orders, o => Assert.Null(o.requestor_identifier));
     }
 
     [Fact]
