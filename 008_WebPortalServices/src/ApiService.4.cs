@@ -268,7 +268,7 @@ namespace WebPortal.Services
                 if (tc == null)
                 {
                     List<TestDtoType> xTest = await xLab_TestAsync(itm.o_testid.Value);
-                    List<XoeTypeDto> xXoe   = await xLab_XoeAsync(1,xTest[0].ts_code);
+                    List<XoeTypeDto> xXoe   = (await xLab_XoeAsync(1,xTest[0].ts_code)).DefaultIfEmpty(new XoeTypeDto()).ToList();
                     tc                      = new SysTest()
                 {
                     ts_name                 = xTest[0].ts_name, 

@@ -191,10 +191,11 @@ WHERE o.sample_sid = @sid GROUP BY o.order_id ORDER BY 1", new { s.sid }));
         var mpo = await CreateAndStore();
         var (p, v) = (mpo.Patient, mpo.Patient.Visits[0]);
         var portal = (await f.Api.xLab_ReadMasterPatient(T, p.Patient_id, v.Idx, v.Samples[0].Sid)).Data.MasterPatientObject;
+        // The new X7LIP order's test has no xoets row: it is added with the default settings.
         using (var cn = Lab())
             cn.Execute(@"UPDATE patient SET pt_lname = 'Smith' WHERE pt_mrn = 'X7M1'; UPDATE visit SET v_room = '14' WHERE v_id = 'X7V1';
 UPDATE orders SET o_status = 'D' WHERE o_id = 2; DELETE FROM sampledrug WHERE sd_sid = 1 AND sd_mid = 2;
-INSERT INTO orders VALUES (5,1,3,'P',NULL);");
+INSERT INTO orders VALUES (5,1,3,'P',NULL); DELETE FROM xoets WHERE xoe_tscode = 'X7LIP';");
         var up = await f.Api.xLab_UpdatewpPatientFromxLab(Client, await f.Api.xLab_ReadMasterPatient(Key1), portal);
         var s = up.Patient.Visits[0].Samples[0];
         Assert.Equal(("Smith", "Dirty", "Dirty", "Dirty"), (up.Patient.Patient_lname, up.Patient.recordstatus, up.Patient.Visits[0].recordstatus, s.recordstatus));
