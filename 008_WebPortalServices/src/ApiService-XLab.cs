@@ -152,7 +152,7 @@ namespace WebPortal.Services
             {
                 visit = new Visit();
 
-                MpObj.Patient.Visits.Add(visit);
+                (MpObj.Patient.Visits ??= new List<Visit>()).Add(visit);
             }
             else
             {

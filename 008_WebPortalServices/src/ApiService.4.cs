@@ -74,7 +74,7 @@ namespace WebPortal.Services
 
             if (visit.Samples == null || visit.Samples.Count == 0)
             {
-                visit.Samples.Add(new Sample());
+                (visit.Samples ??= new List<Sample>()).Add(new Sample());
             }
 
             xLabPatient.visit.sample.ToWebPortalType(visit.Samples[0]);

@@ -209,6 +209,10 @@ INSERT INTO orders VALUES (5,1,3,'P',NULL); DELETE FROM xoets WHERE xoe_tscode =
             "SELECT t.ts_code FROM orders o JOIN systests t ON t.ts_id = o.test WHERE o.sample_sid = @Sid ORDER BY o.order_id", new { s.Sid }));
         Assert.Equal(new[] { "X7Aspirin" }, db.Query<string>(
             "SELECT m.name FROM sample_meds sm JOIN medications m ON m.idx = sm.med_idx WHERE sm.sid = @Sid", new { s.Sid }));
+        // A portal patient whose visits, or whose visit's samples, come as null gets them from the LIS.
+        foreach (var bare in new[] { new Patient { Visits = null }, new Patient { Visits = { new Visit { Samples = null } } } })
+            Assert.Equal("X7A1", (await f.Api.xLab_UpdatewpPatientFromxLab(Client, await f.Api.xLab_ReadMasterPatient(Key1),
+                new MasterPatientObject { Patient = bare })).Patient.Visits.Single().Samples.Single().Sample_id);
     }
 
     [Fact]
