@@ -141,7 +141,7 @@ WHERE s.s_accno = @Accno;
 
                     mPatient.visit.sample.SampleResults = o.Read<SampleResultDtoType>().ToList();
 
-                    foreach (var x in mPatient.visit.sample.Soutlist)
+                    foreach (var x in mPatient.visit.sample.SampleResults)
                     {
                         x.Status = eStatus.Existing;
                     }

@@ -102,7 +102,7 @@ INSERT IGNORE INTO relationship VALUES (7001,'SELF','Self'),(7002,'SPOUSE','Spou
         Assert.Equal(("X7AET", "X7HMSA", eStatus.Existing), (v.VisitInsurance.primarycarrier, v.VisitInsurance.secondarycarrier, v.VisitInsurance.Status));
         Assert.Equal(("X7COL", "X7ORD", "X7DR2", eStatus.Existing), (s.collectedBy, s.orderedby, s.doc_code, s.Status));
         Assert.Equal(new[] { "X7Aspirin:24", "X7Warfarin:48" }, s.medications.Select(m => m.pmed_name + ":" + m.sd_hrs));
-        Assert.Equal(new[] { "P", "C" }, s.SampleResults.Select(r => r.r_status));
+        Assert.Equal(new[] { "P:Existing", "C:Existing" }, s.SampleResults.Select(r => r.r_status + ":" + r.Status));
         // Only this sample's orders, with their tests, containers and ICDs; outbound rows of its orders.
         Assert.Equal(new[] { "X7GLU/SST/X7E11,X7R73", "X7CBC/LAV/X7Z00" },
             s.orders.Select(o => $"{o.ts_code}/{o.cs_name}/{string.Join(",", o.Icds.Select(i => i.x_icd))}"));

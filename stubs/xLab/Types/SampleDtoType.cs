@@ -44,6 +44,7 @@ namespace xLab.Types
     {
         public int r_sid { get; set; }
         public string r_status { get; set; }
+        public eStatus Status { get; set; }
     }
 
     public class OrderDtoType
