@@ -74,7 +74,7 @@ namespace WebPortal.Services
 
             if (visit.Samples == null || visit.Samples.Count == 0)
             {
-                visit.Samples.Add(new Sample());
+                (visit.Samples ??= new List<Sample>()).Add(new Sample());
             }
 
             xLabPatient.visit.sample.ToWebPortalType(visit.Samples[0]);
@@ -154,7 +154,7 @@ namespace WebPortal.Services
             }
             catch(Exception)
             {
-              return -1;
+              return null;
             }
         }
 
@@ -185,7 +185,7 @@ namespace WebPortal.Services
                 string dbPassword = tempuser.doc_password?.Trim();
                 if(string.IsNullOrEmpty(dbPassword))
                 {
-                    dbPassword = "#" + tempuser.doc_code + "#";
+                    dbPassword = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
                 }
 
                 newUser.password = dbPassword;
@@ -268,7 +268,7 @@ namespace WebPortal.Services
                 if (tc == null)
                 {
                     List<TestDtoType> xTest = await xLab_TestAsync(itm.o_testid.Value);
-                    List<XoeTypeDto> xXoe   = await xLab_XoeAsync(1,xTest[0].ts_code);
+                    List<XoeTypeDto> xXoe   = (await xLab_XoeAsync(1,xTest[0].ts_code)).DefaultIfEmpty(new XoeTypeDto()).ToList();
                     tc                      = new SysTest()
                 {
                     ts_name                 = xTest[0].ts_name, 

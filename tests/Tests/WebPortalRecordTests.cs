@@ -231,7 +231,8 @@ public class WebPortalRecordTests
         Assert.Single(expanded.SampleMedications);
         var collapsed = api.CurrentMpColapse(new MasterPatientObject { Patient = new Patient { Visits = { new Visit() } }, Visit = new Visit(), Sample = read.Sample });
         Assert.Equal(2, collapsed.Visits.Count);
-        Assert.Same(read.Sample, collapsed.Visits[0].Samples.Single());
+        Assert.Same(read.Sample, collapsed.Visits[1].Samples.Single());
+        Assert.Empty(collapsed.Visits[0].Samples);
 
         p.Patient_fname = "Bea"; p.recordstatus = "Dirty";
         v.recordstatus = "Dirty"; v.Room = "R9";
@@ -295,6 +296,10 @@ public class WebPortalRecordTests
         var dup = NewMpo("Duplicate"); dup.Patient.Patient_mrn = mpo.Patient.Patient_mrn;
         Assert.Contains("Failed to Insert Patient", Assert.Single(await api.SaveChanges(T, dup, lorvolix)).ErrorText);
         Assert.Single(await WebPortalFixture.Told(told));
+
+        var bare = NewMpo("Bare"); bare.Visit = bare.Patient.Visits[0]; bare.Patient.Visits.Clear(); bare.Visit.Samples.Clear();
+        Assert.Empty(await api.SaveChanges(T, bare, lorvolix));
+        Assert.Contains("\"sampleId\":0", Assert.Single(await WebPortalFixture.Told(told + 1)).Body);
     }
 
     [Fact]
@@ -327,6 +332,13 @@ public class WebPortalRecordTests
         first.lastmodified = new DateTime(2000, 1, 1); first.Patient_lname = "Mass3";
         Assert.Equal("Patient", Assert.Single(await api.SaveMasterPatient(T, new MasterPatientObject { Patients = { first } }, lorvolix)).FieldName);
         Assert.Equal("Mass2", Q<string>("SELECT patient_lname FROM patient WHERE patient_id=@patient_id", new { first.patient_id }));
+        // Refused as the second patient: the first one's insert is rolled back too.
+        Assert.Single(await api.SaveMasterPatient(T, new MasterPatientObject { Patients = { P("SD" + u), first } }, lorvolix));
+        Assert.Equal(0, Count("patient WHERE patient_mrn=@m", new { m = "MSD" + u }));
+        // A patient without visits gets an empty one; with no sample there is nothing to query.
+        var bare = new Patient { Patient_mrn = "MSE" + u, patient_id_uuid = Guid.NewGuid().ToString(), Patient_lname = "Mass" };
+        Assert.Empty(await api.SaveMasterPatient(T, new MasterPatientObject { Patients = { bare } }, lorvolix));
+        Assert.Equal(1, Count("visit WHERE patientid=@patient_id", new { bare.patient_id }));
 
         var unknown = new MasterPatientObject { Patients = { P("SC" + u) }, Tests = { new TestOrder { TestCode = "NOPE" } } };
         Assert.Contains("NOPE", Assert.Single(await api.SaveMasterPatient(T, unknown, lorvolix)).ErrorText);
@@ -459,6 +471,7 @@ public class WebPortalRecordTests
         Assert.Equal("DBA", await Inbox((int)Inbox_View_Mode.All));
         Assert.Equal("A", await Dashboard(null));
         Assert.Equal("B", await Dashboard((int)Dashboard_View_Mode.ForCollection));
+        Assert.Equal("AB", await Dashboard((int)Dashboard_View_Mode.All));
         var page = await api.PagedReadInboxAsync(T, new InboxReqModel { Take = 1, Skip = 1, Search = M(0).Search, Params = new() { ["FilterType"] = 0 } });
         Assert.Equal((4, "B"), (page.Count, page.Result.Single().patientName[4..5]));
     }

@@ -102,7 +102,7 @@ INSERT IGNORE INTO relationship VALUES (7001,'SELF','Self'),(7002,'SPOUSE','Spou
         Assert.Equal(("X7AET", "X7HMSA", eStatus.Existing), (v.VisitInsurance.primarycarrier, v.VisitInsurance.secondarycarrier, v.VisitInsurance.Status));
         Assert.Equal(("X7COL", "X7ORD", "X7DR2", eStatus.Existing), (s.collectedBy, s.orderedby, s.doc_code, s.Status));
         Assert.Equal(new[] { "X7Aspirin:24", "X7Warfarin:48" }, s.medications.Select(m => m.pmed_name + ":" + m.sd_hrs));
-        Assert.Equal(new[] { "P", "C" }, s.SampleResults.Select(r => r.r_status));
+        Assert.Equal(new[] { "P:Existing", "C:Existing" }, s.SampleResults.Select(r => r.r_status + ":" + r.Status));
         // Only this sample's orders, with their tests, containers and ICDs; outbound rows of its orders.
         Assert.Equal(new[] { "X7GLU/SST/X7E11,X7R73", "X7CBC/LAV/X7Z00" },
             s.orders.Select(o => $"{o.ts_code}/{o.cs_name}/{string.Join(",", o.Icds.Select(i => i.x_icd))}"));
@@ -137,9 +137,10 @@ INSERT IGNORE INTO relationship VALUES (7001,'SELF','Self'),(7002,'SPOUSE','Spou
             db.Query<string>("SELECT CONCAT(physician_code,':',physician_fname,' ',physician_lname) FROM physicians WHERE physician_code LIKE 'X7%' ORDER BY 1"));
         Assert.Equal(new[] { "X7COL:Ann Collins", "X7DR1:Greg House", "X7DR2:James Wilson", "X7ORD:Bob Orders" },
             db.Query<string>("SELECT CONCAT(user_code,':',user_fname,' ',user_lname) FROM `user` WHERE user_code LIKE 'X7%' ORDER BY 1"));
-        // Their passwords (a physician without one gets #code#) are stored hashed once.
-        Assert.All(new[] { ("X7COL", "pa"), ("X7ORD", "pb"), ("X7DR1", "pw1"), ("X7DR2", "#X7DR2#") }, u =>
+        // Their passwords are stored hashed once; a physician without one gets a random one, not one made from the code.
+        Assert.All(new[] { ("X7COL", "pa"), ("X7ORD", "pb"), ("X7DR1", "pw1") }, u =>
             Assert.True(Verifies(db.QueryFirst<string>("SELECT password FROM `user` WHERE user_code = @code", new { code = u.Item1 }), u.Item2), u.Item1));
+        Assert.False(Verifies(db.QueryFirst<string>("SELECT password FROM `user` WHERE user_code = 'X7DR2'"), "#X7DR2#"));
         var v = db.QueryFirst("SELECT * FROM visit WHERE visitid = 'X7V1'");
         Assert.Equal(((int)pt.patient_id, "72.5", "180", "12"), ((int)v.patientid, (string)v.height, (string)v.weight, (string)v.room));
         Assert.Equal(Id("SELECT idx FROM billingtype WHERE code = 'X7IN' AND `desc` = 'Insurance'"), (int)v.billingcode);
@@ -177,6 +178,11 @@ WHERE o.sample_sid = @sid GROUP BY o.order_id ORDER BY 1", new { s.sid }));
 (SELECT COUNT(*) FROM physicians WHERE physician_code LIKE 'X7%'), (SELECT COUNT(*) FROM `user` WHERE user_code LIKE 'X7%'),
 (SELECT COUNT(*) FROM systests WHERE ts_code LIKE 'X7%'), (SELECT COUNT(*) FROM icd WHERE code LIKE 'X7%'),
 (SELECT COUNT(*) FROM medications WHERE name LIKE 'X7%'))"));
+        // A LIS user under a new code whose login a portal user has is not added: no user is recorded (not -1).
+        using (var cn = Lab()) cn.Execute("UPDATE users SET ucode = 'X7ORD2' WHERE UID = 2");
+        var refused = (await f.Api.xLab_CreateNewWpPatient(Client, await f.Api.xLab_ReadMasterPatient(Key1))).Patient.Visits[0].Samples[0];
+        Assert.Null(refused.Orderedby);
+        Assert.All(refused.Orders, o => Assert.Null(o.requestor_identifier));
     }
 
     [Fact]
@@ -185,10 +191,11 @@ WHERE o.sample_sid = @sid GROUP BY o.order_id ORDER BY 1", new { s.sid }));
         var mpo = await CreateAndStore();
         var (p, v) = (mpo.Patient, mpo.Patient.Visits[0]);
         var portal = (await f.Api.xLab_ReadMasterPatient(T, p.Patient_id, v.Idx, v.Samples[0].Sid)).Data.MasterPatientObject;
+        // The new X7LIP order's test has no xoets row: it is added with the default settings.
         using (var cn = Lab())
             cn.Execute(@"UPDATE patient SET pt_lname = 'Smith' WHERE pt_mrn = 'X7M1'; UPDATE visit SET v_room = '14' WHERE v_id = 'X7V1';
 UPDATE orders SET o_status = 'D' WHERE o_id = 2; DELETE FROM sampledrug WHERE sd_sid = 1 AND sd_mid = 2;
-INSERT INTO orders VALUES (5,1,3,'P',NULL);");
+INSERT INTO orders VALUES (5,1,3,'P',NULL); DELETE FROM xoets WHERE xoe_tscode = 'X7LIP';");
         var up = await f.Api.xLab_UpdatewpPatientFromxLab(Client, await f.Api.xLab_ReadMasterPatient(Key1), portal);
         var s = up.Patient.Visits[0].Samples[0];
         Assert.Equal(("Smith", "Dirty", "Dirty", "Dirty"), (up.Patient.Patient_lname, up.Patient.recordstatus, up.Patient.Visits[0].recordstatus, s.recordstatus));
@@ -202,6 +209,10 @@ INSERT INTO orders VALUES (5,1,3,'P',NULL);");
             "SELECT t.ts_code FROM orders o JOIN systests t ON t.ts_id = o.test WHERE o.sample_sid = @Sid ORDER BY o.order_id", new { s.Sid }));
         Assert.Equal(new[] { "X7Aspirin" }, db.Query<string>(
             "SELECT m.name FROM sample_meds sm JOIN medications m ON m.idx = sm.med_idx WHERE sm.sid = @Sid", new { s.Sid }));
+        // A portal patient whose visits, or whose visit's samples, come as null gets them from the LIS.
+        foreach (var bare in new[] { new Patient { Visits = null }, new Patient { Visits = { new Visit { Samples = null } } } })
+            Assert.Equal("X7A1", (await f.Api.xLab_UpdatewpPatientFromxLab(Client, await f.Api.xLab_ReadMasterPatient(Key1),
+                new MasterPatientObject { Patient = bare })).Patient.Visits.Single().Samples.Single().Sample_id);
     }
 
     [Fact]
