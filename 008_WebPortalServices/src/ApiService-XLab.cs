@@ -65,7 +65,7 @@ namespace WebPortal.Services
         /// <summary>
         /// The lookup lists are loaded once and passed to each step. Steps may append new rows, and
         /// MapVisitInsurance reads Visits[0], which MapVisit creates, so the order of the calls
-        /// matters. The result of each step is ignored, and true is always returned.
+        /// matters. Every step runs, and only MapPatient's result is returned.
         /// </summary>
         public async Task<bool> MapXlabToMaster(MasterPatientObject MpObj, PatientDtoType xLabPatient, string clientId_)
         {
@@ -84,14 +84,14 @@ namespace WebPortal.Services
             List<Race> races = await GetRaces(clientId_);
             List<XLabEthnicGroup> xLabEthnicGroups = await GetXLabEthnicGroups();
 
-            await MapPatient(sysPhysicians, sysUsers, MpObj, xLabPatient, races, xLabEthnicGroups, clientId_);
+            bool patientMapped = await MapPatient(sysPhysicians, sysUsers, MpObj, xLabPatient, races, xLabEthnicGroups, clientId_);
             await MapVisit(sysBillingTypes, MpObj, xLabPatient, clientId_);
             await MapVisitInsurance(sysInsuranceCompanies, MpObj, xLabPatient, clientId_);
             await MapSample(sysPhysicians, sysUsers, MpObj, xLabPatient, clientId_);
             await MapMedications(sysMedications, MpObj, xLabPatient, clientId_);
             await MapOrder(sysPhysicians, sysTests, sysIcds, sysUsers, MpObj, xLabPatient, clientId_);
 
-            return true;
+            return patientMapped;
         }
 
         public async Task<bool> MapPatient(List<PhysicianViewModel> sysPhysicians, List<UserViewModel> sysUsers, 
@@ -109,11 +109,10 @@ namespace WebPortal.Services
             // in the Order operation - not visit
             if (xLabPatient.pt_primaryphysician != null)
             {
-                // plist.First() throws when no physician is returned, so the null check below only
-                // covers a null element.
+                // With no physician returned, xphy is null and the physician mapping is skipped.
                 var plist = await xLab_PhysicianAsync((int)xLabPatient.pt_primaryphysician);
 
-                var xphy = plist.First();
+                var xphy = plist.FirstOrDefault();
 
                 if (xphy != null)
                 {

@@ -120,7 +120,7 @@ namespace WebPortal.Services
 #region Client Id Prefix Fix
             // Some labs prefix their user codes with the client id;
             // strip it before matching against the portal users.
-            if (UserCode_.Length > clientId.Length && UserCode_.Contains(clientId))
+            if (UserCode_.Length > clientId.Length && UserCode_.StartsWith(clientId, StringComparison.Ordinal))
             {
                 UserCode_ = UserCode_.Substring(clientId.Length);
             }

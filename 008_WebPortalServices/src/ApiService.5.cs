@@ -238,7 +238,7 @@ WHERE
                 }
                 catch (Exception)
                 {
-                    return null;
+                    throw;
                 }
 
             }

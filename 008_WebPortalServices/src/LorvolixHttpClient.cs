@@ -57,7 +57,10 @@ namespace WebPortal.Services
                 // Any non-success status becomes a plain Exception naming only the endpoint; the
                 // response body is not read.
                 if (!response.IsSuccessStatusCode)
+                {
+                    response.Dispose();
                     throw new Exception($"Error calling LORVOLIX: {endpoint_}");
+                }
 
                 return response;
             }
